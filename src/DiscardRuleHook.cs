@@ -27,9 +27,9 @@ internal static class DiscardRuleHook
         if (frozenReturn) SpellRules.RemoveRule(card, "return_frozen");
         if (returned || deferred || frozenReturn) parameters.outSuppressTraitOnDiscard = typeof(CardTraitExhaustState);
         yield return original;
-        if (chain && card.CanBeCopied()) { SpellRules.RemoveRule(card, "spellchain"); CardState copy = manager.AddNewCardCopy(AcademicRuntime.Core.GetAllGameData().FindCardData(card.GetCardDataID()), card, CardPile.HandPile, false, new() { tempCardUpgrade = true, upgradingCardSource = card, ignoreTempUpgrades = false, copyModifiersFromCard = card }, true); if (copy != null) { AcademicRuntime.SetFixedCost(copy, 1, false); AcademicRuntime.Trait(copy, "CardTraitEphemeral"); } }
+        if (chain && card.CanBeCopied()) { SpellRules.RemoveRule(card, "spellchain"); CardState copy = manager.AddNewCardCopy(AcademicRuntime.Core.GetAllGameData().FindCardData(card.GetCardDataID()), card, CardPile.Hand, false, new() { tempCardUpgrade = true, upgradingCardSource = card, ignoreTempUpgrades = false, copyModifiersFromCard = card }, true); if (copy != null) { AcademicRuntime.SetFixedCost(copy, 1, false); AcademicRuntime.Trait(copy, "CardTraitEphemeral"); } }
         // Deferral ends the coroutine so the card is not also restored.
         if (deferred) { SpellRules.RemoveRule(card, "defer"); SpellRules.Apart(card, AcademicRuntime.Turn + 1, false); yield break; }
-        if (returned || frozenReturn) { yield return SpellRules.Restore(card); if (frozenReturn) CardEffectAcademicReturnFrozen.ProtectUntilNextTurn(card, manager); yield break; }
+        if (returned || frozenReturn) { yield return SpellRules.Restore(card, false, false, false, false); if (frozenReturn) CardEffectAcademicReturnFrozen.ProtectUntilNextTurn(card, manager); yield break; }
     }
 }

@@ -42,7 +42,7 @@ internal static class SpellTrample
     /// Only non-ability spells whose id carries this add-on's card prefix count as its own.
     /// </summary>
     internal static bool Own(CardState card)
-    { return card != null && card.GetCardType() == CardType.Spell && !card.IsAnyAbility() && AcademicRuntime.Id(card).StartsWith("jdoe.evdaza-Card-", System.StringComparison.Ordinal); }
+    { return card != null && card.GetCardType() == CardType.Spell && !card.IsAnyAbility() && AcademicRuntime.Id(card).StartsWith(Plugin.Guid + "-Card-", System.StringComparison.Ordinal); }
     /// <summary>
     /// The subtraction is done in long and the result capped at int.MaxValue. Damage 10 against
     /// health 4 gives 6. Damage exactly equal to health gives the life-link amount. Damage 3

@@ -318,8 +318,6 @@ namespace EvdaZa
             if (!string.IsNullOrWhiteSpace(details)) __result.body += "<br><br>" + details;
         }
     }
-    internal enum DissertationIntent { Unknown, Beneficial, Harmful }
-    internal enum DissertationSide { Choose, Allies, Enemies }
     internal static class DissertationPolicy
     {
         /// <summary>

@@ -53,7 +53,7 @@ namespace EvdaZa
         private static bool CannotResolve(ICoreGameManagers core)
         {
             var save = core.GetSaveManager();
-            return save.GetGameSequence() != SaveData.GameSequence.COMBAT || save.PreviewMode || core.GetCombatManager().IsRunningCardPlayPreview;
+            return save.GetGameSequence() != SaveData.GameSequence.Battle || save.PreviewMode || core.GetCombatManager().IsRunningCardPlayPreview;
         }
 
         // Selection may stay open after a failed stateless confirmation and finish on the next valid target.
@@ -353,13 +353,13 @@ namespace EvdaZa
         public override bool CanPlayAfterBossDead => false;
         public override bool CanApplyInPreviewMode => true;
         /// <summary>
-        /// Accepts player cards, spells and attacks, except those carrying the Persistent or
+        /// Accepts unit cards and spells, except those carrying the Persistent or
         /// Infusion trait.
         /// </summary>
         internal static bool Eligible(CardState card)
         {
             CardType type = card.GetCardType();
-            return (type == CardType.PLAYER_CARD || type == CardType.SPELL || type == CardType.ATTACK)
+            return (type == CardType.Monster || type == CardType.Spell)
                 && !card.HasTrait(typeof(CardTraitPersistent)) && !card.HasTrait(typeof(CardTraitInfusion));
         }
         public override bool TestEffect(CardEffectState s, CardEffectParams p, ICoreGameManagers m)
@@ -390,7 +390,7 @@ namespace EvdaZa
             if (!manager.GetHand().Contains(card))
             {
                 m.GetPlayerManager().AddEnergy(cost);
-                manager.DrawCards(drawCount, p.playedCard, CardType.BUILDING);
+                manager.DrawCards(drawCount, p.playedCard, CardType.Any);
             }
         }
     }
@@ -484,12 +484,12 @@ namespace EvdaZa
     {
         private static void Prefix(CharacterTargetValidator __instance, RoomState selectedRoom, SpawnPointUI selectedSpawnPointUI, out bool __state)
         {
-            // Only non-ability attack cards dropped on a live "WW_U01" unit, in a room with live
+            // Only non-ability spell cards dropped on a live "WW_U01" unit, in a room with live
             // monsters, qualify.
             __state = false; CardState card = __instance.GetActiveCard();
             CharacterState destination = selectedSpawnPointUI?.GetParentSpawnPoint()?.GetCharacterState();
             if (card == null || selectedRoom == null || destination == null || destination.IsDead || destination.IsDestroyed
-                || card.IsAnyAbility() || card.GetCardType() != CardType.ATTACK
+                || card.IsAnyAbility() || card.GetCardType() != CardType.Spell
                 || !AcademicRuntime.Is(destination, "WW_U01") || !LightningRodSafety.Eligible(card)
                 || RedirectTargets.InRoom(selectedRoom, Team.Type.Monsters).Count == 0) return;
             // __state tells the finalizer that this call pushed, so it pops exactly once.

@@ -80,7 +80,7 @@ internal static class UnitAttackHook
                 {
                     repeat.Add(binding.Card);
                     bindings.Remove(binding);
-                    if (binding.Remaining > 1) bindings.Add((binding.Card, binding.Remaining - 1));
+                    if (binding.Value > 1) bindings.Add((binding.Card, binding.Value - 1));
                     else completed.Add(binding.Card);
                 }
                 if (bindings.Count == 0) SpellRules.BoundAttacks.Remove(attacker);

@@ -122,7 +122,7 @@ public sealed class Plugin : BaseUnityPlugin
                 // Unpatches all hooks from this Guid and clears the flag, so a later successful
                 // ready callback can patch again.
                 RunLoadDiagnostic.DataReady = false;
-                new Harmony(Guid).UnpatchSelf();
+                new Harmony(Guid).UnpatchAll(Guid);
                 hooksInstalled = false;
                 Logger.LogError("W&W Inc. failed to initialize; its hooks are disabled. Do not use this clan in this session. Other mods may continue initialization.");
                 Logger.LogError(exception);

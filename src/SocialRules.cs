@@ -88,7 +88,7 @@ namespace EvdaZa
                     // Chaperona otherwise.
                     yield return core.GetMonsterManager().CreateMonsterState(
                         visualOrder[i].GetHasSubtype(Wizard) ? Chaperon : Chaperona, null, floor,
-                        new System.Action<CharacterState>(created => token = created), SpawnMode.MAIN_RESOURCES);
+                        new System.Action<CharacterState>(created => token = created), SpawnMode.Summon);
                     // If no unit was created, this floor stops and the next floor is tried.
                     if (token == null) break;
                     // raw was read before the creation, so raw.Count is the first index past the

@@ -134,7 +134,7 @@ internal static class SpellRules
     internal static void ResolutionPower(AcademicRuntime.SpellResolution frame, int power)
     {
         if (power <= 0) return;
-        var upgrade = AcademicRuntime.ModifyCard(frame.Card, power, 0);
+        var upgrade = AcademicRuntime.ModifyCard(frame.Card, power, 0, false);
         frame.Cleanup.Add(() =>
         {
             frame.Card.GetTemporaryCardStateModifiers().RemoveUpgrade(upgrade);
