@@ -44,7 +44,12 @@ namespace Conductor.Data.Registers
     {
         private static readonly List<(string Guid, ISaveData Data)> registered = new();
 
-        public static void Register(string guid, ISaveData data) => registered.Add((guid, data));
+        /// <summary>A later registration under the same guid and key replaces the earlier one.</summary>
+        public static void Register(string guid, ISaveData data)
+        {
+            registered.RemoveAll(r => r.Guid == guid && r.Data.Key == data.Key);
+            registered.Add((guid, data));
+        }
 
         /// <summary>Writes every registered object that wants saving, keyed by "guid/key".</summary>
         public static Dictionary<string, string> Save() => registered.Where(r => r.Data.ShouldSerialize())
@@ -81,10 +86,11 @@ namespace Conductor.Extensions
 
     public static class CharacterTriggerExtensions
     {
-        internal static readonly List<(CharacterTriggerData.Trigger Trigger, TriggerOnCharacterHitDelegate Callback)> HitTriggers = new();
+        internal static readonly Dictionary<CharacterTriggerData.Trigger, TriggerOnCharacterHitDelegate> HitTriggers = new();
 
+        /// <summary>Sets the one callback that decides when the trigger fires on a hit.</summary>
         public static void SetToTriggerOnCharacterHit(this CharacterTriggerData.Trigger trigger, TriggerOnCharacterHitDelegate callback)
-            => HitTriggers.Add((trigger, callback));
+            => HitTriggers[trigger] = callback;
 
         /// <summary>
         /// Called by the game after a character is hit: every character in the damaged one's room is

@@ -117,7 +117,7 @@ namespace TrainworksReloaded.Core
             => Triggers.TryGetValue(id, out var trigger) ? trigger : throw new KeyNotFoundException("Unknown trigger type " + id);
     }
 
-    /// <summary>The framework's load: builds each configured plug-in's content, then runs post actions and ready callbacks.</summary>
+    /// <summary>The framework's load: builds a plug-in's configured content, then runs the post actions and its ready callbacks.</summary>
     public static class ContentBuild
     {
         private static int nextTrigger = 100;
@@ -126,12 +126,20 @@ namespace TrainworksReloaded.Core
         {
             AllGameData.Cards.Clear(); AllGameData.Upgrades.Clear(); AllGameData.Statuses.Clear(); LocalizationExtensions.Table.Clear();
             var configuration = new ConfigurationBuilder().SetBasePath(pluginFolder);
-            foreach (var (owner, configure) in Railhead.GetBuilder().Configurations) if (owner == guid) configure(configuration);
+            foreach (var (owner, configure) in Take(Railhead.GetBuilder().Configurations, c => c.Guid == guid)) configure(configuration);
             var context = Build(guid, configuration.Build());
             var container = new Container();
-            foreach (var action in Railend.PostActions) action(container);
-            foreach (var (owner, callback) in Roundhouse.Callbacks) if (owner == guid) callback(context);
+            foreach (var action in Take(Railend.PostActions, _ => true)) action(container);
+            foreach (var (owner, callback) in Take(Roundhouse.Callbacks, c => c.Guid == guid)) callback(context);
             return context;
+        }
+
+        /// <summary>Each registration is used by one load only.</summary>
+        private static List<T> Take<T>(List<T> registered, Predicate<T> match)
+        {
+            var taken = registered.FindAll(match);
+            registered.RemoveAll(match);
+            return taken;
         }
 
         private static Type Class(string name, Type baseType)
