@@ -85,7 +85,16 @@ namespace EvdaZa
         }
     }
 
-    public sealed class RelicEffectOffensiveMedicine : RelicEffectAcademic { }
+    // A10: The first direct healing spell each turn turns its recorded healing into damage.
+    public sealed class RelicEffectOffensiveMedicine : RelicEffectAcademic
+    {
+        internal override void BeforeRules(AcademicRuntime.SpellResolution frame, CharacterState target)
+        {
+            // The key is checked last, so indirect plays and spells without healing leave the
+            // turn's use unclaimed.
+            if (!frame.Indirect && SpellRules.IsHealingSpell(frame.Card) && SpellRules.OnceTurn.Add("A10")) frame.Rules.Add("offensive_medicine");
+        }
+    }
 
     // A14: Each turn with no spell damage receives one extra draw.
     public sealed class RelicEffectQuietStudy : RelicEffectAcademic

@@ -458,7 +458,7 @@ internal static class SpellRules
         if (!frame.Indirect && killed > 0 && !AcademicRuntime.Simulating) foreach (var relic in AcademicRelics.Effects(core)) relic.RecordKillingSpell(card, killed, core);
         // Each Healing entry maps a floor to an amount, which is dealt to every enemy on that
         // floor. ConversionDepth is lowered in the finally even if the coroutine is stopped.
-        if (HealingAreaTurn == AcademicRuntime.Turn) { AcademicRuntime.ConversionDepth++; try { foreach (var pair in frame.Healing) foreach (var target in AcademicRuntime.Units(pair.Key, Team.Type.Heroes)) yield return core.GetCombatManager().ApplyDamageToTarget(pair.Value, target, new CombatManager.ApplyDamageToTargetParameters { playedCard = card }); } finally { AcademicRuntime.ConversionDepth--; } }
+        if (frame.Rules.Contains("offensive_medicine") || HealingAreaTurn == AcademicRuntime.Turn) { AcademicRuntime.ConversionDepth++; try { foreach (var pair in frame.Healing) foreach (var target in AcademicRuntime.Units(pair.Key, Team.Type.Heroes)) yield return core.GetCombatManager().ApplyDamageToTarget(pair.Value, target, new CombatManager.ApplyDamageToTargetParameters { playedCard = card }); } finally { AcademicRuntime.ConversionDepth--; } }
     }
     /// <summary>
     /// Without an aggregate this builds its own indirect frame and runs AfterSpell after the cast.
