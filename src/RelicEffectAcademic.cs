@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace EvdaZa;
 
-public class RelicEffectAcademic : RelicEffectBase
+public class RelicEffectAcademic : RelicEffectBase, ITurnPhaseEndOfBattleRelicEffect
 {
     /// <summary>Maps a base-typed relic to its legacy effect by the relic data's name.</summary>
     private RelicEffectAcademic Legacy()
@@ -91,6 +91,9 @@ public class RelicEffectAcademic : RelicEffectBase
     {
         Legacy()?.UnitDied(chaperone, floor);
     }
+
+    // Forwarded as well, so a base-typed WW_A05 clears its count at the end of a battle.
+    void ITurnPhaseEndOfBattleRelicEffect.ApplyEffectEndOfBattle(ScenarioData completedScenario, RelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers) => (Legacy() as ITurnPhaseEndOfBattleRelicEffect)?.ApplyEffectEndOfBattle(completedScenario, relicEffectParams, coreGameManagers);
 
     /// <summary>
     /// Relics with no forwarded effect run at order 100 in BeginTurn.
