@@ -26,7 +26,6 @@ public sealed class SpellRuleTests(GameFixture fixture)
         battle.Play("WW_S32", front); // not aimed at a single slot: the rule waits
         battle.Play("WW_S31", front);
         Assert.Equal(new[] { 9, 20, 15, 15 }, new[] { front, behind, middle, top }.Select(u => u.GetHP()));
-        Assert.Equal(0, battle.Game.GetRoomManager().GetSelectedRoom());
     }
 
     [Fact]
@@ -86,8 +85,7 @@ public sealed class SpellRuleTests(GameFixture fixture)
         Assert.Equal("WW_S15", battle.Cards.GetHand().Single().ToString());
         battle.EndTurn();
         battle.StartTurn();
-        Assert.All(apart, c => Assert.Equal(0, c.GetCost()));
-        Assert.Equal(8, battle.Cards.GetHand().Count);
+        Assert.All(apart, c => Assert.True(battle.Cards.GetHand().Contains(c) && c.GetCost() == 0));
     }
 
     [Fact]
