@@ -158,6 +158,11 @@ public sealed class CharacterState
         if (!IsDead || IsDestroyed) yield break;
         PrimaryStateInformation.lastAttackerCharacter = attacker;
         yield return CheckDeathCardTriggers();
+        if (!Core.GetCombatManager().DeferRemoval(this)) yield return RemoveDead();
+    }
+
+    internal IEnumerator RemoveDead()
+    {
         if (team == Team.Type.Monsters) yield return Core.GetMonsterManager().RemoveCharacter(this, true);
         else yield return Core.GetHeroManager().RemoveCharacter(this, true);
     }

@@ -347,16 +347,35 @@ public sealed class CombatManager
     /// <summary>A unit's sentry triggers would fire here; the stand-in's units have none.</summary>
     public IEnumerator SentryCharacterTrigger(CharacterState character, int roomIndex) { yield break; }
 
-    /// <summary>One attack on the front enemy of the attacker's room, then the attacker's attack notice.</summary>
+    /// <summary>
+    /// One attack on the front enemy of the attacker's room, then the attacker's attack notice; units
+    /// the attack killed are removed after that notice.
+    /// </summary>
     internal IEnumerator Attack(CharacterState attacker)
     {
         var enemy = attacker.GetCurrentRoom()?.Characters(attacker.GetTeamType() == Team.Type.Heroes ? Team.Type.Monsters : Team.Type.Heroes).FirstOrDefault(c => c.IsAlive);
         if (enemy == null || !attacker.IsAlive) yield break;
         int damage = attacker.GetAttackDamage();
         int before = enemy.GetHP() + enemy.GetStatusEffectStacks("armor");
-        yield return enemy.ApplyDamage(damage, new CharacterState.ApplyDamageParams { attacker = attacker, damageType = Damage.Type.Default });
-        int sustained = before - (enemy.IsDestroyed ? 0 : enemy.GetHP() + enemy.GetStatusEffectStacks("armor"));
-        yield return attacker.Attacking(enemy, damage, sustained, Damage.Type.Attack, null);
+        var outer = dying;
+        var killed = dying = new List<CharacterState>();
+        try
+        {
+            yield return enemy.ApplyDamage(damage, new CharacterState.ApplyDamageParams { attacker = attacker, damageType = Damage.Type.Default });
+            int sustained = before - (enemy.IsDestroyed ? 0 : enemy.GetHP() + enemy.GetStatusEffectStacks("armor"));
+            yield return attacker.Attacking(enemy, damage, sustained, Damage.Type.Attack, null);
+        }
+        finally { dying = outer; }
+        foreach (var dead in killed) if (!dead.IsDestroyed) yield return dead.RemoveDead();
+    }
+
+    private List<CharacterState> dying;
+
+    /// <summary>While an attack resolves, the units it kills wait for their removal until it ends.</summary>
+    internal bool DeferRemoval(CharacterState dead)
+    {
+        dying?.Add(dead);
+        return dying != null;
     }
 
     /// <summary>A unit makes one attack, plus one per multistrike stack.</summary>
