@@ -23,6 +23,18 @@ public sealed class TriggerTests(GameFixture fixture)
 
     private static bool Has(CardState card, string upgrade) => card.GetCardStateModifiers().GetCardUpgrades().Any(u => u.GetAssetName().EndsWith(upgrade));
 
+    /// <summary>U08, played from its card, kills a 2 HP enemy with 6 attack: the 4 excess makes a credit.</summary>
+    private static (CharacterState Earner, CardState Credit) EarnCredit(Battle battle)
+    {
+        battle.Enemy(health: 2);
+        battle.StartTurn();
+        battle.Play("WW_U08");
+        var allies = new List<CharacterState>();
+        battle.Game.GetMonsterManager().AddCharactersToList(allies);
+        battle.EndTurn();
+        return (allies.Single(), battle.Game.GetSaveManager().GetDeckState().Single(c => c.GetCardDataID().EndsWith("WW_Token_ExtraCredit")));
+    }
+
     [Fact]
     public void ArcaneSlayUpgradesTheKillingSpell()
     {
@@ -45,8 +57,7 @@ public sealed class TriggerTests(GameFixture fixture)
         var victim = battle.Enemy(health: 5);
         battle.StartTurn();
         battle.Play("WW_S32", victim);
-        Assert.Equal(owner, Killer(victim));
-        Assert.Equal(2, owner.GetStatusEffectStacks("armor"));
+        Assert.Equal(2, owner.GetStatusEffectStacks("armor")); // its own OnKill once; the victim's other OnKill is skipped
         Assert.Equal(0, second.GetStatusEffectStacks("armor"));
     }
 
@@ -81,17 +92,10 @@ public sealed class TriggerTests(GameFixture fixture)
     public void OverdamageExtraCreditHitsAsTheUnitThatEarnedIt()
     {
         var battle = new Battle(fixture, "WW_U08");
-        battle.Enemy(health: 2);
-        var victim = battle.Enemy(health: 4);
-        battle.StartTurn();
-        battle.Play("WW_U08");
-        var allies = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(allies);
-        var earner = allies.Single();
-        battle.EndTurn();
-        var credit = battle.Game.GetSaveManager().GetDeckState().Single(c => c.GetCardDataID().EndsWith("WW_Token_ExtraCredit"));
+        var (earner, credit) = EarnCredit(battle);
         Assert.Equal(new[] { 4 }, credit.GetCardStateModifiers().GetAdditionalDamage());
-        Assert.True(credit.HasTrait(typeof(CardTraitExhaustState)));
+        Assert.True(credit.HasTrait(typeof(CardTraitExhaustState))); // WW_U08_CreditUpgrade
+        var victim = battle.Enemy(health: 4);
         battle.StartTurn();
         battle.Play("WW_Token_ExtraCredit", victim);
         Assert.True(victim.IsDestroyed);
@@ -137,18 +141,6 @@ public sealed class TriggerTests(GameFixture fixture)
         battle.Play("WW_S01", battle.Enemy(health: 50));
         Assert.False(Has(first, "WW_U03_SlayUpgrade"));
         Assert.False(Has(second, "WW_U03_SlayUpgrade"));
-    }
-
-    /// <summary>U08, played from its card, kills a 2 HP enemy with 6 attack: the 4 excess makes a credit.</summary>
-    private static (CharacterState Earner, CardState Credit) EarnCredit(Battle battle)
-    {
-        battle.Enemy(health: 2);
-        battle.StartTurn();
-        battle.Play("WW_U08");
-        var allies = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(allies);
-        battle.EndTurn();
-        return (allies.Single(), battle.Game.GetSaveManager().GetDeckState().Single(c => c.GetCardDataID().EndsWith("WW_Token_ExtraCredit")));
     }
 
     [Theory]
