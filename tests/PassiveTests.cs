@@ -25,9 +25,9 @@ public sealed class PassiveTests(GameFixture fixture)
         var rod = battle.Ally("WW_U01_Character");
         var enemy = battle.Enemy(health: 20);
         battle.StartTurn();
-        battle.Play("WW_Discharge", rod);
+        battle.Play("WW_Discharge", rod); // no dazed yet: no feedback damage, 1 dazed, the cost refunded, the spell sent on
         Assert.Equal((10, 1, 3, 15), (rod.GetHP(), rod.GetStatusEffectStacks("dazed"), battle.Game.GetPlayerManager().GetEnergy(), enemy.GetHP()));
-        battle.Play("WW_Discharge", rod);
+        battle.Play("WW_Discharge", rod); // 10 feedback damage per dazed stack
         Assert.Equal((0, 3, 10), (rod.GetHP(), battle.Game.GetPlayerManager().GetEnergy(), enemy.GetHP()));
     }
 

@@ -49,6 +49,20 @@ public sealed class TriggerTests(GameFixture fixture)
     }
 
     [Fact]
+    public void ArcaneSlayCountsAnOverhealKillForTheHealingSpell()
+    {
+        var battle = new Battle(fixture, "WW_S29");
+        var victim = battle.Enemy(health: 10);
+        Hero(battle, "WW_U03_Character");
+        var healer = battle.Ally("WW_U11_Character");
+        battle.StartTurn();
+        var spell = battle.InHand("WW_S29");
+        battle.Play("WW_S29", healer); // 10 overheal: 10 damage to the front enemy
+        Assert.True(victim.IsDestroyed);
+        Assert.True(Has(spell, "WW_U03_SlayUpgrade"));
+    }
+
+    [Fact]
     public void MineMineMineGivesTheKillToTheFirstHolderOnce()
     {
         var battle = new Battle(fixture, "WW_S32");
