@@ -55,6 +55,14 @@ public sealed class Battle
     public CharacterState Enemy(int health = 20, int attack = 0, int floor = 0)
         => Game.GetHeroManager().AddHero(new CharacterData { name = "Enemy", health = health, attackDamage = attack }, floor);
 
+    /// <summary>The living allies on every floor, front first.</summary>
+    public List<CharacterState> Allies()
+    {
+        var allies = new List<CharacterState>();
+        Game.GetMonsterManager().AddCharactersToList(allies);
+        return allies;
+    }
+
     public void StartTurn() => Coroutines.Run(Cards.DrawHand());
     public void EndTurn() => Coroutines.Run(Combat.EndTurn());
 

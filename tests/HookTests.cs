@@ -14,13 +14,6 @@ namespace EvdaZa.Tests;
 [Collection("game")]
 public sealed class HookTests(GameFixture fixture)
 {
-    private static CharacterState Unit(Battle battle)
-    {
-        var all = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(all);
-        return all.Single();
-    }
-
     /// <summary>The champion card with the given path upgrades taken, played onto floor 0.</summary>
     private (CardState Card, CharacterState Unit) Champion(string championId, params string[] upgrades)
     {
@@ -29,7 +22,7 @@ public sealed class HookTests(GameFixture fixture)
         foreach (var id in upgrades) CardUpgradeHelper.TryApplyUpgradeToCard(card, null, fixture.Content.GetCardUpgrade(id), false, false, battle.Game, out _);
         battle.StartTurn();
         Assert.True(battle.Play(championId));
-        return (card, Unit(battle));
+        return (card, battle.Allies().Single());
     }
 
     private static string Log(Action action)

@@ -13,13 +13,6 @@ namespace EvdaZa.Tests;
 [Collection("game")]
 public sealed class TooltipTests(GameFixture fixture)
 {
-    private static CharacterState Unit(Battle battle)
-    {
-        var all = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(all);
-        return all.Single();
-    }
-
     private static List<TooltipContent> UnitTooltips(CharacterState unit)
         => CharacterTooltipHelper.GetAdditionalTooltipContents(unit).Select(t => t.Item1).ToList();
 
@@ -29,7 +22,7 @@ public sealed class TooltipTests(GameFixture fixture)
         var battle = new Battle(fixture, "WW_U02");
         battle.StartTurn();
         Assert.True(battle.Play("WW_U02"));
-        var tip = Assert.Single(UnitTooltips(Unit(battle)), t => t.tooltipId == "modder.evdaza.effect." + Plugin.Guid + "-Card-WW_U02");
+        var tip = Assert.Single(UnitTooltips(battle.Allies().Single()), t => t.tooltipId == "modder.evdaza.effect." + Plugin.Guid + "-Card-WW_U02");
         Assert.Equal(("First Aid Officer", "Heals allies from the damage a spell deals."), (tip.title, tip.body));
     }
 
@@ -40,7 +33,7 @@ public sealed class TooltipTests(GameFixture fixture)
         battle.StartTurn();
         battle.Play("WW_U06");
         battle.Play("WW_S31", enemy);
-        var unit = Unit(battle);
+        var unit = battle.Allies().Single();
         IReadOnlyList<CardState> offered = null!;
         PlayerInput.ChooseCard = cards => (offered = cards)[0];
         Assert.True(battle.Cards.PlayAnyCard(unit.GetUnitAbilityCardState(), 0));

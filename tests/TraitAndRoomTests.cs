@@ -18,13 +18,6 @@ public sealed class TraitAndRoomTests(GameFixture fixture)
         return played;
     }
 
-    private static List<CharacterState> Row(Battle battle)
-    {
-        var units = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(units);
-        return units;
-    }
-
     private CardUpgradeData Upgrade(string id) => fixture.Content.GetCardUpgrade(id);
 
     private static bool Has(CardState card, CardUpgradeData upgrade)
@@ -50,7 +43,7 @@ public sealed class TraitAndRoomTests(GameFixture fixture)
         var enemy = battle.Enemy(20);
         battle.StartTurn();
         Assert.True(battle.Play("WW_S20"));
-        Assert.Equal(new[] { c, b, a }, Row(battle));
+        Assert.Equal(new[] { c, b, a }, battle.Allies());
         Assert.Equal(20 - 5, enemy.GetHP()); // WW_U18 attacks for 5
         Assert.Equal(1, battle.Game.GetSaveManager().GetTrackedValue(MetagameSaveData.TrackedValue.UnitPositionsChangedInBattle));
     }

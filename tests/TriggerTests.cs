@@ -29,10 +29,9 @@ public sealed class TriggerTests(GameFixture fixture)
         battle.Enemy(health: 2);
         battle.StartTurn();
         battle.Play("WW_U08");
-        var allies = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(allies);
+        var earner = battle.Allies().Single();
         battle.EndTurn();
-        return (allies.Single(), battle.Game.GetSaveManager().GetDeckState().Single(c => c.GetCardDataID().EndsWith("WW_Token_ExtraCredit")));
+        return (earner, battle.Game.GetSaveManager().GetDeckState().Single(c => c.GetCardDataID().EndsWith("WW_Token_ExtraCredit")));
     }
 
     [Fact]
@@ -214,9 +213,7 @@ public sealed class TriggerTests(GameFixture fixture)
         var enemy = battle.Enemy();
         battle.StartTurn();
         battle.Play(card);
-        var allies = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(allies);
-        var unit = allies.Single();
+        var unit = battle.Allies().Single();
         unit.SetHealth(1, unit.GetMaxHP());
         string State() => string.Join(";", new[] { unit, enemy }.Select(u => u.GetHP() + "/" + u.GetStatusEffectStacks("armor")))
             + ";" + string.Join(",", battle.Game.GetSaveManager().GetDeckState().Select(c => c.GetCardStateModifiers().GetCardUpgrades().Count));
