@@ -65,8 +65,9 @@ public sealed class CardState
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsConsumeRemainingEnergyCostType() => data.xCost;
 
+    /// <summary>The team of the unit the card is dropped on: its first effect's target team (no effects: None).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Team.Type GetTargetedTeamType() => effects.Aggregate(Team.Type.None, (team, e) => team | e.GetTargetTeamType());
+    public Team.Type GetTargetedTeamType() => effects.FirstOrDefault()?.GetTargetTeamType() ?? Team.Type.None;
 
     internal IEnumerable<CardUpgradeState> AllUpgrades() => modifiers.GetCardUpgrades().Concat(temporaryModifiers.GetCardUpgrades());
 
