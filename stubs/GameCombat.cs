@@ -489,6 +489,7 @@ public static class TargetHelper
         var fronts = pool.GroupBy(c => c.GetTeamType());
         switch (data.targetMode)
         {
+            case TargetMode.AllEnemiesInRoomWithUnit: // the pool already holds only the target team
             case TargetMode.Room: targets.AddRange(pool); break;
             case TargetMode.FrontInRoom: case TargetMode.Slot_1: targets.AddRange(fronts.Select(g => g.First())); break;
             case TargetMode.BackInRoom: targets.AddRange(fronts.Select(g => g.Last())); break;
