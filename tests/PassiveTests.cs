@@ -11,13 +11,6 @@ public sealed class PassiveTests(GameFixture fixture)
 {
     private CharacterState Hero(Battle battle, string id, int floor = 0) => battle.Game.GetHeroManager().AddHero(fixture.Content.GetCharacter(id), floor);
 
-    private static List<CharacterState> Allies(Battle battle)
-    {
-        var allies = new List<CharacterState>();
-        battle.Game.GetMonsterManager().AddCharactersToList(allies);
-        return allies;
-    }
-
     [Fact]
     public void LightningRodTakesTheSpellAndSendsItOn()
     {
@@ -101,7 +94,7 @@ public sealed class PassiveTests(GameFixture fixture)
             fixture.Content.GetCardUpgrade(path), false, false, battle.Game, out _);
         battle.StartTurn();
         battle.Play(card);
-        return Allies(battle).Single(u => u.GetSourceCharacterData() == fixture.Content.GetCharacter(card + "_Character"));
+        return battle.Allies().Single(u => u.GetSourceCharacterData() == fixture.Content.GetCharacter(card + "_Character"));
     }
 
     [Theory]
