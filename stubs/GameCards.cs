@@ -123,8 +123,6 @@ public sealed class CardState
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveEquippedCharacterState() => equippedCharacter = null;
 
-    internal CharacterState GetEquippedCharacter() => equippedCharacter;
-
     /// <summary>Damage the card's damage effects deal before traits and targets adjust it.</summary>
     internal int BonusDamage() => AllUpgrades().Sum(u => u.attackDamage) + modifiers.GetAdditionalDamage().Sum() + temporaryModifiers.GetAdditionalDamage().Sum();
     internal int BonusHeal() => AllUpgrades().Sum(u => u.additionalHeal);

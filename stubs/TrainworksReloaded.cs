@@ -112,7 +112,6 @@ namespace TrainworksReloaded.Core
         public Sprite GetSprite(string id) => Find(Sprites, id);
         public StatusEffectData GetStatusEffect(string id) => Find(Statuses, id);
         public SubtypeData GetSubtype(string id) => Find(Subtypes, id);
-        public CardPool GetCardPool(string id) => Find(Pools, id);
         public CharacterTriggerData.Trigger GetCharacterTriggerEnum(string id)
             => Triggers.TryGetValue(id, out var trigger) ? trigger : throw new KeyNotFoundException("Unknown trigger type " + id);
     }

@@ -57,9 +57,6 @@ namespace UnityEngine
             }
             return current;
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
     }
 
     public class RectTransform : Transform
