@@ -301,9 +301,13 @@ public class CardTraitState
     public virtual IEnumerator OnDamageWasApplied(ApplyingDamageParameters damageParams, ICoreGameManagers coreGameManagers) { yield break; }
     public virtual int GetMagicPowerAdditive(CardManager cardManager) => 0;
 
-    /// <summary>Damage past the target's health goes on to the next enemy behind it, as the given type.</summary>
+    /// <summary>
+    /// Damage past the target's health goes on to the next enemy behind it, as the given type; damage
+    /// already carried as that type goes no further.
+    /// </summary>
     internal static IEnumerator CarryExcess(ApplyingDamageParameters damageParams, ICoreGameManagers core, Damage.Type carriedAs)
     {
+        if (damageParams.damageType == carriedAs) yield break;
         var target = damageParams.targetCharacter;
         int excess = damageParams.damage - target.GetHP();
         if (excess <= 0) yield break;
@@ -339,9 +343,7 @@ public sealed class CardTraitTrample : CardTraitState
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override IEnumerator OnDamageWasApplied(ApplyingDamageParameters damageParams, ICoreGameManagers coreGameManagers)
-        => damageParams.damageType == Damage.Type.Trample ? Empty() : CarryExcess(damageParams, coreGameManagers, Damage.Type.Trample);
-
-    private static IEnumerator Empty() { yield break; }
+        => CarryExcess(damageParams, coreGameManagers, Damage.Type.Trample);
 }
 
 /// <summary>Explosive: damage past the target's health overflows to the next enemy, as overflow damage.</summary>
@@ -349,9 +351,7 @@ public sealed class CardTraitDamageOverflow : CardTraitState
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override IEnumerator OnDamageWasApplied(ApplyingDamageParameters damageParams, ICoreGameManagers coreGameManagers)
-        => damageParams.damageType == Damage.Type.Overflow ? Empty() : CarryExcess(damageParams, coreGameManagers, Damage.Type.Overflow);
-
-    private static IEnumerator Empty() { yield break; }
+        => CarryExcess(damageParams, coreGameManagers, Damage.Type.Overflow);
 }
 
 public sealed class CardStatistics

@@ -164,6 +164,12 @@ public sealed class RoomManager
         yield break;
     }
 
+    /// <summary>The units of one team on every floor, floor by floor.</summary>
+    internal void AddCharactersToList(List<CharacterState> list, Team.Type team)
+    {
+        foreach (var room in rooms) room.AddCharactersToList(list, team);
+    }
+
     /// <summary>Room-wide unit buffs are recomputed; the stand-in has none.</summary>
     public void UpdateEnchantments() { }
 }
@@ -174,9 +180,7 @@ public sealed class MonsterManager
     internal MonsterManager(AllGameManagers all) { this.all = all; }
 
     public void AddCharactersToList(List<CharacterState> list)
-    {
-        for (int i = 0; i < all.GetRoomManager().GetNumRooms(); i++) all.GetRoomManager().GetRoom(i).AddCharactersToList(list, Team.Type.Monsters);
-    }
+        => all.GetRoomManager().AddCharactersToList(list, Team.Type.Monsters);
 
     public bool GetCanSpawnMonster(int roomIndex, SpawnPoint spawnPoint, int size, bool ignoreCapacity, bool isPreview)
     {
@@ -221,9 +225,7 @@ public sealed class HeroManager
     internal HeroManager(AllGameManagers all) { this.all = all; }
 
     public void AddCharactersToList(List<CharacterState> list)
-    {
-        for (int i = 0; i < all.GetRoomManager().GetNumRooms(); i++) all.GetRoomManager().GetRoom(i).AddCharactersToList(list, Team.Type.Heroes);
-    }
+        => all.GetRoomManager().AddCharactersToList(list, Team.Type.Heroes);
 
     /// <summary>Places an enemy at the back of a floor.</summary>
     public CharacterState AddHero(CharacterData characterData, int roomIndex)

@@ -137,10 +137,8 @@ public sealed class CardEffectAddStatusEffect : CardEffectBase
     }
 }
 
-public sealed class CardEffectDrawType : CardEffectBase, ICardTargetingCardEffect
+public class CardEffectDraw : CardEffectBase
 {
-    public int GetNumCardTargets(CardState card, CardEffectState effect, CardStatistics statistics) => effect.GetParamInt();
-
     public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
     {
         coreGameManagers.GetCardManager().DrawCards(cardEffectState.GetParamInt(), cardEffectParams.playedCard, CardType.Any);
@@ -148,13 +146,10 @@ public sealed class CardEffectDrawType : CardEffectBase, ICardTargetingCardEffec
     }
 }
 
-public sealed class CardEffectDraw : CardEffectBase
+/// <summary>The draw that also says how many cards it targets.</summary>
+public sealed class CardEffectDrawType : CardEffectDraw, ICardTargetingCardEffect
 {
-    public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
-    {
-        coreGameManagers.GetCardManager().DrawCards(cardEffectState.GetParamInt(), cardEffectParams.playedCard, CardType.Any);
-        yield break;
-    }
+    public int GetNumCardTargets(CardState card, CardEffectState effect, CardStatistics statistics) => effect.GetParamInt();
 }
 
 /// <summary>Each target makes one attack on the front enemy of its room.</summary>
