@@ -52,6 +52,9 @@ public sealed class Battle
         return made;
     }
 
+    /// <summary>A unit of the content placed on the enemy (Heroes) side.</summary>
+    public CharacterState Hero(string characterId, int floor = 0) => Game.GetHeroManager().AddHero(content.GetCharacter(characterId), floor);
+
     public CharacterState Enemy(int health = 20, int attack = 0, int floor = 0)
         => Game.GetHeroManager().AddHero(new CharacterData { name = "Enemy", health = health, attackDamage = attack }, floor);
 

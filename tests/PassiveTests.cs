@@ -9,8 +9,6 @@ namespace EvdaZa.Tests;
 [Collection("game")]
 public sealed class PassiveTests(GameFixture fixture)
 {
-    private CharacterState Hero(Battle battle, string id, int floor = 0) => battle.Game.GetHeroManager().AddHero(fixture.Content.GetCharacter(id), floor);
-
     [Fact]
     public void LightningRodTakesTheSpellAndSendsItOn()
     {
@@ -43,7 +41,7 @@ public sealed class PassiveTests(GameFixture fixture)
     public void FirstAidHealsTheFloorThatTookSpellDamage()
     {
         var battle = new Battle(fixture, "WW_Discharge");
-        Hero(battle, "WW_U02_Character"); // TEAM: First Aid units are found among the Heroes
+        battle.Hero("WW_U02_Character"); // TEAM: First Aid units are found among the Heroes
         var hit = battle.Ally("WW_U06_Character");
         var hurt = battle.Ally("WW_U06_Character");
         hurt.SetHealth(2, 8);

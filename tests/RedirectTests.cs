@@ -13,7 +13,7 @@ public sealed class RedirectTests(GameFixture fixture)
     {
         var battle = new Battle(fixture, "WW_GroundingShield");
         ally = battle.Ally("WW_U06_Character", allyFloor);
-        var rod = battle.Game.GetHeroManager().AddHero(fixture.Content.GetCharacter("WW_U01_Character"), 0);
+        var rod = battle.Hero("WW_U01_Character");
         battle.StartTurn();
         return (battle, battle.InHand("WW_GroundingShield"), rod);
     }

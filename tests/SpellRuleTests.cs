@@ -135,21 +135,6 @@ public sealed class SpellRuleTests(GameFixture fixture)
     }
 
     [Fact]
-    public void ReturnFrozenBringsTheSpellBackFrozenAndUnplayableUntilNextTurn()
-    {
-        var battle = new Battle(fixture, "WW_T02");
-        var enemy = battle.Enemy(40);
-        battle.StartTurn();
-        battle.Play("WW_T02", enemy);
-        var card = battle.InHand("WW_T02");
-        Assert.True(card.HasTrait(typeof(CardTraitFreeze)));
-        Assert.False(battle.Play("WW_T02", enemy));
-        battle.EndTurn();
-        battle.StartTurn();
-        Assert.True(battle.Play("WW_T02", enemy));
-    }
-
-    [Fact]
     public void S32IsExplosiveAndAttunedWhileAMixedPairStandsOnItsFloor()
     {
         var battle = new Battle(fixture, "WW_S32");

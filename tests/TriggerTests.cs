@@ -19,8 +19,6 @@ public sealed class TriggerTests(GameFixture fixture)
         return (CharacterState)info.GetType().GetField("lastAttackerCharacter", any)!.GetValue(info)!;
     }
 
-    private CharacterState Hero(Battle battle, string id, int floor = 0) => battle.Game.GetHeroManager().AddHero(fixture.Content.GetCharacter(id), floor);
-
     private static bool Has(CardState card, string upgrade) => card.GetCardStateModifiers().GetCardUpgrades().Any(u => u.GetAssetName().EndsWith(upgrade));
 
     /// <summary>U08, played from its card, kills a 2 HP enemy with 6 attack: the 4 excess makes a credit.</summary>
@@ -38,7 +36,7 @@ public sealed class TriggerTests(GameFixture fixture)
     public void ArcaneSlayUpgradesTheKillingSpell()
     {
         var battle = new Battle(fixture, "WW_S32");
-        Hero(battle, "WW_U03_Character"); // TEAM: the holder must be on the Heroes team
+        battle.Hero("WW_U03_Character"); // TEAM: the holder must be on the Heroes team
         var victim = battle.Enemy(health: 5);
         battle.StartTurn();
         var spell = battle.InHand("WW_S32");
@@ -52,7 +50,7 @@ public sealed class TriggerTests(GameFixture fixture)
     {
         var battle = new Battle(fixture, "WW_S29");
         var victim = battle.Enemy(health: 10);
-        Hero(battle, "WW_U03_Character");
+        battle.Hero("WW_U03_Character");
         var healer = battle.Ally("WW_U11_Character");
         battle.StartTurn();
         var spell = battle.InHand("WW_S29");
@@ -149,7 +147,7 @@ public sealed class TriggerTests(GameFixture fixture)
         battle.StartTurn();
         var first = battle.InHand("WW_S32");
         battle.Play("WW_S32", battle.Enemy(health: 5));
-        Hero(battle, "WW_U03_Character"); // a hero holder does, but only for a kill
+        battle.Hero("WW_U03_Character"); // a hero holder does, but only for a kill
         var second = battle.InHand("WW_S01");
         battle.Play("WW_S01", battle.Enemy(health: 50));
         Assert.False(Has(first, "WW_U03_SlayUpgrade"));
