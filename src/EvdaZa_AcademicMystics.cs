@@ -353,13 +353,13 @@ namespace EvdaZa
         public override bool CanPlayAfterBossDead => false;
         public override bool CanApplyInPreviewMode => true;
         /// <summary>
-        /// Accepts unit cards and spells, except those carrying the Persistent or
-        /// Infusion trait.
+        /// Accepts spell cards (equipment and room cards among them), never unit cards, except
+        /// spells carrying the Persistent or Infusion trait.
         /// </summary>
         internal static bool Eligible(CardState card)
         {
             CardType type = card.GetCardType();
-            return (type == CardType.Monster || type == CardType.Spell)
+            return type == CardType.Spell
                 && !card.HasTrait(typeof(CardTraitPersistent)) && !card.HasTrait(typeof(CardTraitInfusion));
         }
         public override bool TestEffect(CardEffectState s, CardEffectParams p, ICoreGameManagers m)

@@ -86,10 +86,14 @@ public sealed class TraitAndRoomTests(GameFixture fixture)
     [Fact]
     public void DiscardForEmberDiscardsForTwiceItsCostAndDraws()
     {
-        var battle = new Battle(fixture, "WW_S22", "WW_S31", "WW_S25", "WW_S25", "WW_S25", "WW_S29");
+        var battle = new Battle(fixture, "WW_S22", "WW_U16", "WW_S31", "WW_S25", "WW_S25", "WW_S29");
         battle.StartTurn();
-        var discarded = battle.InHand("WW_S31");
+        var (unit, discarded) = (battle.InHand("WW_U16"), battle.InHand("WW_S31"));
+        IReadOnlyList<CardState> offered = [];
+        PlayerInput.ChooseCard = cards => (offered = cards)[0];
         Assert.True(battle.Play("WW_S22"));
+        Assert.DoesNotContain(unit, offered);
+        Assert.Contains(unit, battle.Cards.GetHand());
         Assert.Contains(discarded, battle.Cards.GetDiscardPile());
         Assert.Equal(3 - 1 + 2, battle.Game.GetPlayerManager().GetEnergy());
         Assert.NotNull(battle.InHand("WW_S29"));
