@@ -88,6 +88,10 @@ public sealed class TooltipTests(GameFixture fixture)
         // The data overload gives the same.
         var data = fixture.Content.GetCard("WW_S07").GetEffects()[0];
         Assert.Equal(expected, CardTooltipHelper.GetCardEffectTooltipContents(data, battle.Game.GetSaveManager()).Select(t => t.tooltipId));
+        // A trait with no text of its own (WW_T01's one-play marker) shows no raw localization key.
+        var tome = fixture.Content.GetCard("WW_T01").GetEffects()[0];
+        Assert.DoesNotContain(CardTooltipHelper.GetCardEffectTooltipContents(tome, battle.Game.GetSaveManager()),
+            t => new[] { t.title, t.body }.Any(text => text.EndsWith("_CardText") || text.EndsWith("_TooltipText")));
     }
 
     private static void Fail() => throw new InvalidOperationException("tooltip broke");
