@@ -124,12 +124,12 @@ namespace EvdaZa {
         }
         internal static CardUpgradeState ModifyCard(CardState card, int power, int discount, bool thisTurn) {
             // An existing fixed cost drops by the discount, floored at 0: fixed 5 with discount 2
-            // becomes 3.
-            int baseCost; if (FixedCosts.TryGetValue(card, out baseCost) && discount != 0) FixedCosts[card] = Math.Max(0, baseCost - discount);
+            // becomes 3, and fixed 1 with discount 2 becomes 0, a cut of 1.
+            int baseCost, cut = 0; if (FixedCosts.TryGetValue(card, out baseCost) && discount != 0) { FixedCosts[card] = Math.Max(0, baseCost - discount); cut = baseCost - FixedCosts[card]; }
             var upgrade = PowerUpgrade(power, card.GetMagicPowerMultiplierFromTraits()); upgrade.SetCostReduction(discount); var mods = card.GetTemporaryCardStateModifiers(); mods.AddUpgrade(upgrade); card.UpdateCardBodyText();
-            // For this turn only, the end of the combat turn removes the upgrade and adds the
-            // discount back to whatever fixed cost the card then has.
-            if (thisTurn) EffectLifetimes.AtEndCombatTurn(() => { mods.RemoveUpgrade(upgrade); int current; if (FixedCosts.TryGetValue(card, out current)) FixedCosts[card] = Math.Max(0, current + discount); card.UpdateCardBodyText(); });
+            // For this turn only, the end of the combat turn removes the upgrade and adds the cut
+            // back to whatever fixed cost the card then has.
+            if (thisTurn) EffectLifetimes.AtEndCombatTurn(() => { mods.RemoveUpgrade(upgrade); int current; if (FixedCosts.TryGetValue(card, out current)) FixedCosts[card] = Math.Max(0, current + cut); card.UpdateCardBodyText(); });
             return upgrade;
         }
         internal static CardUpgradeState PowerUpgrade(int power, int multiplier = 1) {

@@ -145,13 +145,13 @@ namespace EvdaZa
         }
         internal static CardUpgradeState ModifyCard(CardState card, int power, int discount, bool thisTurn)
         {
-            if (FixedCosts.TryGetValue(card, out int fixedCost) && discount != 0) FixedCosts[card] = Math.Max(0, fixedCost - discount);
+            int cut = 0; if (FixedCosts.TryGetValue(card, out int fixedCost) && discount != 0) { FixedCosts[card] = Math.Max(0, fixedCost - discount); cut = fixedCost - FixedCosts[card]; }
             var upgrade = PowerUpgrade(power, card.GetMagicPowerMultiplierFromTraits());
             upgrade.SetCostReduction(discount);
             var mods = card.GetTemporaryCardStateModifiers();
             mods.AddUpgrade(upgrade, null);
             card.UpdateCardBodyText();
-            if (thisTurn) EndTurnActions.Add(() => { mods.RemoveUpgrade(upgrade); if (FixedCosts.TryGetValue(card, out int current)) FixedCosts[card] = Math.Max(0, current + discount); card.UpdateCardBodyText(); });
+            if (thisTurn) EndTurnActions.Add(() => { mods.RemoveUpgrade(upgrade); if (FixedCosts.TryGetValue(card, out int current)) FixedCosts[card] = Math.Max(0, current + cut); card.UpdateCardBodyText(); });
             return upgrade;
         }
         internal static CardUpgradeState PowerUpgrade(int power, int multiplier = 1)

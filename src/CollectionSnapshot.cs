@@ -29,7 +29,7 @@ internal sealed class CollectionSnapshot
         {
             // Read-only fields cannot be reassigned, so their container values are refilled in
             // place; a read-only field holding anything else is left as it is.
-            if (!field.IsInitOnly) field.SetValue(null, value);
+            if (!field.IsInitOnly) field.SetValue(null, Clone(value));
             else if (IsContainer(value)) Fill(field.GetValue(null), value);
         }
     }

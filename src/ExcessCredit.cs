@@ -44,10 +44,10 @@ internal static class ExcessCredit
         if (value <= 0 || owner is null) return;
         CardManager cards = AcademicRuntime.Core.GetCardManager();
         // The first credit already in hand is reused, so one card builds up the bonus. A new card
-        // is made only when none is in hand. It goes to a random deck position when
-        // GetBelowHandSize is true, and to hand otherwise.
+        // is made only when none is in hand. It goes to hand when GetBelowHandSize is true, and
+        // to a random deck position otherwise.
         CardState credit = cards.GetHand(false).FirstOrDefault(IsCredit)
-            ?? cards.AddNewCard(template, cards.GetBelowHandSize() ? CardPile.DeckPileRandom : CardPile.Hand, false, true, null, true);
+            ?? cards.AddNewCard(template, cards.GetBelowHandSize() ? CardPile.Hand : CardPile.DeckPileRandom, false, true, null, true);
         if (credit is null) return;
         // TryAdd keeps the first owner, so a later attacker never takes over an existing credit.
         Origins.TryAdd(credit, owner);

@@ -116,7 +116,7 @@ internal static class SpellRules
         if (AreaTurn.TryGetValue(card, out var turn) && turn == Turn)
             return false;
         var effects = card.GetEffectStates().Where(e => e.GetTargetTeamType().HasFlag(Team.Type.Monsters)).ToArray();
-        return effects.Length > 0 && effects.All(e => e.GetTargetMode() == TargetMode.FullBoard);
+        return effects.Length > 0 && effects.All(e => e.GetTargetMode() == TargetMode.Slot_1);
     }
 
     internal static List<CardState> RecoveryCandidates(CardManager manager, CardState played) =>

@@ -176,7 +176,7 @@ namespace EvdaZa
         {
             foreach (var (field, value) in fields)
             {
-                if (!field.IsInitOnly) field.SetValue(null, value);
+                if (!field.IsInitOnly) field.SetValue(null, Clone(value));
                 else if (IsContainer(value)) Fill(field.GetValue(null)!, value!);
             }
         }

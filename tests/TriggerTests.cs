@@ -29,6 +29,7 @@ public sealed class TriggerTests(GameFixture fixture)
         battle.Play("WW_U08");
         var earner = battle.Allies().Single();
         battle.EndTurn();
+        Assert.Contains(battle.Cards.GetHand(), ExcessCredit.IsCredit); // the hand has room: the new credit goes there
         return (earner, battle.Game.GetSaveManager().GetDeckState().Single(c => c.GetCardDataID().EndsWith("WW_Token_ExtraCredit")));
     }
 
