@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace EvdaZa
 {
-    // A02: The first Consume spell played each turn gains the spellchain rule.
+    // The first Consume spell played each turn gains the spellchain rule.
     public sealed class RelicEffectConsumeCopy : RelicEffectAcademic
     {
         internal override void BeforeRules(AcademicRuntime.SpellResolution frame, CharacterState target)
@@ -26,7 +26,7 @@ namespace EvdaZa
         }
     }
 
-    // A06: Once per turn, the first eligible single-enemy spell adds one behind rule.
+    // Once per turn, the first eligible single-enemy spell adds one behind rule.
     public sealed class RelicEffectExtendedExam : RelicEffectAcademic
     {
         internal override void BeforeRules(AcademicRuntime.SpellResolution frame, CharacterState target)
@@ -53,7 +53,7 @@ namespace EvdaZa
         }
     }
 
-    // A10: Kills progress toward refunding the spell's last played cost.
+    // Kills progress toward refunding the spell's last played cost.
     // The progress is cleared at the end of a battle that is not a preview.
     public sealed class RelicEffectLethalRefund : RelicEffectAcademic, ITurnPhaseEndOfBattleRelicEffect
     {
@@ -85,7 +85,7 @@ namespace EvdaZa
         }
     }
 
-    // A10: The first direct healing spell each turn turns its recorded healing into damage.
+    // The first direct healing spell each turn turns its recorded healing into damage.
     public sealed class RelicEffectOffensiveMedicine : RelicEffectAcademic
     {
         internal override void BeforeRules(AcademicRuntime.SpellResolution frame, CharacterState target)
@@ -96,7 +96,7 @@ namespace EvdaZa
         }
     }
 
-    // A14: Each turn with no spell damage receives one extra draw.
+    // Each turn with no spell damage receives one extra draw.
     public sealed class RelicEffectQuietStudy : RelicEffectAcademic
     {
         internal override void EndTurn(bool damagePlayed)
@@ -105,7 +105,7 @@ namespace EvdaZa
         }
     }
 
-    // A15: Separators are created between mixed neighbours at turn start.
+    // Separators are created between mixed neighbours at turn start.
     public sealed class RelicEffectRelationsCommittee : RelicEffectAcademic
     {
         internal override int TurnOrder => 0;
@@ -117,7 +117,7 @@ namespace EvdaZa
         internal override System.Collections.IEnumerator BeginTurn() => SocialRules.CreateSeparators();
     }
 
-    // A01: The first damage spell each turn gains half its first unit's attack as Power.
+    // The first damage spell each turn gains half its first unit's attack as Power.
     public sealed class RelicEffectStrengthChair : RelicEffectAcademic
     {
         internal override void BeforePower(AcademicRuntime.SpellResolution frame, System.Collections.Generic.List<CharacterState> units)

@@ -162,7 +162,7 @@ namespace EvdaZa
             managers.GetCardManager().RefreshCardInHand(card,true,false,false);
         }
     }
-    // ---- F01 overdamage and F02 overheal -------------------------------
+    // ---- overdamage and overheal -------------------------------
     internal static class OverdamageEvent
     {
         internal static CharacterTriggerData.Trigger Trigger;
@@ -351,8 +351,8 @@ namespace EvdaZa
         internal static string Text(int mask)
         {
             var overflow=(mask&1)!=0?new CardTraitDamageOverflow().GetCardText():"";
-            var pp=(mask&2)!=0?new CardTraitStrongerMagicPower().GetCardText():"";
-            return string.Join(" ",new[]{overflow,pp}.Where(t=>!string.IsNullOrWhiteSpace(t)));
+            var magicPower=(mask&2)!=0?new CardTraitStrongerMagicPower().GetCardText():"";
+            return string.Join(" ",new[]{overflow,magicPower}.Where(t=>!string.IsNullOrWhiteSpace(t)));
         }
     }
     [HarmonyPatch(typeof(CardState),nameof(CardState.GetCardText),

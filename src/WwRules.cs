@@ -39,7 +39,7 @@ namespace EvdaZa
         { if (__state && __exception!=null) PreviewScope.End(); }
     }
 
-    // ---- W02/W07: known target lists, displayed by the current preview ----
+    // ---- known target lists, displayed by the current preview ----
     [HarmonyLib.HarmonyPatch(typeof(TargetHelper),"CollectPreviewTargets")]
     internal static class AcademicPreviewTargetsHook
     {
@@ -58,7 +58,7 @@ namespace EvdaZa
         }
     }
 
-    // ---- W03/W04: multi-target equipment without deleting living attachments
+    // ---- multi-target equipment without deleting living attachments
     [HarmonyLib.HarmonyPatch(typeof(CardState),"RemoveEquippedCharacterState")]
     internal static class EquipmentPreviewOwnerHook
     {
