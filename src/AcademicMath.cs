@@ -17,17 +17,17 @@ internal static class AcademicMath
     /// Caps the increment so current plus the result stays within int.MaxValue: current 2147483640
     /// with amount 10 gives 7.
     /// </summary>
-    internal static int CreditDamageIncrement(long current, int amount) => (int)Math.Max(0, Math.Min(Math.Max(0, amount), 2147483647 - Math.Max(0, current)));
+    internal static int CreditDamageIncrement(long current, int amount) => (int)Math.Max(0, Math.Min(Math.Max(0, amount), int.MaxValue - Math.Max(0, current)));
 
     /// <summary>
     /// Damage left over after sustained damage, never below 0: 12 and 5 give 7.
     /// </summary>
-    internal static int OverdamageAmount(int damage, int sustained) => (int)Math.Min(2147483647, Math.Max(0, (long)damage - Math.Max(0, sustained)));
+    internal static int OverdamageAmount(int damage, int sustained) => (int)Math.Min(int.MaxValue, Math.Max(0, (long)damage - Math.Max(0, sustained)));
 
     /// <summary>
     /// Integer division truncates: 7 at 150 percent gives 1050 / 100 = 10.
     /// </summary>
-    internal static int ScaleOverdamage(int excess, int percent) => (int)Math.Min(2147483647, (long)Math.Max(0, excess) * Math.Max(0, percent) / 100);
+    internal static int ScaleOverdamage(int excess, int percent) => (int)Math.Min(int.MaxValue, (long)Math.Max(0, excess) * Math.Max(0, percent) / 100);
 
     /// <summary>
     /// The remainder of the even split is dropped: 10 among 3 gives 3 each; no allies gives 0.
@@ -38,7 +38,7 @@ internal static class AcademicMath
     /// Healing beyond the missing health: 10 healing at 15 of 20 gives 5; healing of 9999 or more
     /// gives 0.
     /// </summary>
-    internal static int ExcessHealing(int healing, int health, int maximum) => healing >= 9999 ? 0 : (int)Math.Max(0, Math.Min(2147483647, Math.Max(0, healing) - Math.Max(0, (long)maximum - health)));
+    internal static int ExcessHealing(int healing, int health, int maximum) => healing >= 9999 ? 0 : (int)Math.Max(0, Math.Min(int.MaxValue, Math.Max(0, healing) - Math.Max(0, (long)maximum - health)));
 
     internal static int OverhealArmor(int excess, int maximum) =>
         Math.Min(Math.Max(0, excess), Math.Max(0, maximum));
@@ -47,7 +47,7 @@ internal static class AcademicMath
     /// Incoming damage plus the per-card amount times the count, floored at 0 and capped at
     /// int.MaxValue.
     /// </summary>
-    internal static int ConsumedDamage(int incoming, int perCard, int count) => (int)Math.Max(0, Math.Min(2147483647, incoming + (long)Math.Max(0, perCard) * Math.Max(0, count)));
+    internal static int ConsumedDamage(int incoming, int perCard, int count) => (int)Math.Max(0, Math.Min(int.MaxValue, incoming + (long)Math.Max(0, perCard) * Math.Max(0, count)));
 
     /// <summary>
     /// Kills advance the counter from 0 to 4; the call made at 4 or above resets it to 0 and
@@ -59,7 +59,7 @@ internal static class AcademicMath
     /// Half the attack rounded up, times the number of educators: attack 5 with 2 educators gives 3
     /// × 2 = 6.
     /// </summary>
-    internal static int EducationPower(int attack, int educators) => (int)Math.Min(2147483647, (Math.Max(0, (long)attack) + 1) / 2 * Math.Max(0, educators));
+    internal static int EducationPower(int attack, int educators) => (int)Math.Min(int.MaxValue, (Math.Max(0, (long)attack) + 1) / 2 * Math.Max(0, educators));
 
     /// <summary>
     /// True once per kind and floor; a zero amount returns before the key is recorded, so it does
@@ -67,7 +67,7 @@ internal static class AcademicMath
     /// </summary>
     internal static bool FirstQualifyingSpell(HashSet<string> used, string kind, int floor, int amount) => amount > 0 && used.Add(kind + ":" + floor);
 
-    internal static int EffectiveX(int paid, int modifier) => (int)Math.Max(0, Math.Min(2147483647, paid + (long)modifier));
+    internal static int EffectiveX(int paid, int modifier) => (int)Math.Max(0, Math.Min(int.MaxValue, paid + (long)modifier));
 
     /// <summary>
     /// Highest rank from 1 to 3 for which some upgrade name ends with the prefix followed by that
@@ -93,13 +93,13 @@ internal static class AcademicMath
     /// Rank 2 with 3 allies at the default 5 gives 30.
     /// </summary>
     internal static int ChampionAura(int rank, int allies, int perMage = 5) =>
-        (int)Math.Min(2147483647, (long)Math.Max(0, rank) * Math.Max(0, perMage) *
+        (int)Math.Min(int.MaxValue, (long)Math.Max(0, rank) * Math.Max(0, perMage) *
             Math.Max(0, allies));
 
     internal static (int Attack, int Health) ServingStats(long conduit)
     {
         // Attack stops one below int.MaxValue so health, attack plus 1, cannot overflow.
-        int attack = (int)Math.Max(0, Math.Min(2147483646, conduit));
+        int attack = (int)Math.Max(0, Math.Min(int.MaxValue - 1, conduit));
         return (attack, attack + 1);
     }
 

@@ -13,9 +13,9 @@ namespace EvdaZa;
 
 internal static class TrampleOverflowGuard
 {
-    internal const Damage.Type TrampleDamage = (Damage.Type)6;
+    internal const Damage.Type TrampleDamage = Damage.Type.Trample;
 
-    internal const Damage.Type OverflowDamage = (Damage.Type)10;
+    internal const Damage.Type OverflowDamage = Damage.Type.Overflow;
 
     /// <summary>
     /// True only when the damage is of the given type and its source card id starts with the mod's
