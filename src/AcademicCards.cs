@@ -58,7 +58,7 @@ namespace EvdaZa {
             // Source reads the card stored by ArcaneSlayConductor.OnHit; abilities and non-spells
             // get nothing.
             CardState card = MonsterTrain2.SharedTriggers.ArcaneSlayEvent.Source(p); if (card == null || card.GetCardType() != CardType.Spell || card.IsAnyAbility()) yield break;
-            CardUpgradeState _; CardUpgradeHelper.TryApplyUpgradeToCard(card, null, s.GetParamCardUpgradeData(), false, p.isFromHiddenTrigger, m, out _); card.UpdateCardBodyText(); m.GetCardManager().RefreshCardInHand(card, false, false);
+            CardUpgradeHelper.TryApplyUpgradeToCard(card, null, s.GetParamCardUpgradeData(), false, p.isFromHiddenTrigger, m, out _); card.UpdateCardBodyText(); m.GetCardManager().RefreshCardInHand(card, false, false);
         }
     }
 }

@@ -153,7 +153,7 @@ namespace EvdaZa {
     }
     internal static class AcademicTooltips {
         internal static string ClassId = "";
-        const TooltipDesigner.TooltipDesignType EffectDesign = (TooltipDesigner.TooltipDesignType)8;
+        const TooltipDesigner.TooltipDesignType EffectDesign = TooltipDesigner.TooltipDesignType.Effect;
         internal static bool TryCreate(CardState card, CharacterState unit, out TooltipContent content) {
             content = default(TooltipContent);
             if (card == null || unit == null) return false;
@@ -163,7 +163,7 @@ namespace EvdaZa {
             // Skips blank or untranslated keys, and keys the unit's own ability already shows, so
             // no text appears twice.
             if (string.IsNullOrWhiteSpace(key) || !LocalizationExtensions.HasTranslation(key) || NativeAbilityDescribes(unit, key)) return false;
-            string text = LocalizationExtensions.Localize(key, new CardEffectLocalizationContext(card, unit, (CardState)null, (IRoomStateModifier)null, (CharacterStatusEffectAdjustments)null));
+            string text = LocalizationExtensions.Localize(key, new CardEffectLocalizationContext(card, unit, null, null, null));
             if (string.IsNullOrWhiteSpace(text)) return false;
             // The id carries the card's asset name; Append uses it to drop duplicates.
             content = new TooltipContent(card.GetTitle(), text, EffectDesign, "modder.evdaza.effect." + id, false, false);
@@ -182,7 +182,7 @@ namespace EvdaZa {
             // Titles come from a copy of the unit's archived cards.
             if (SpellRules.Archived.TryGetValue(unit, out archived)) foreach (var card in archived.ToArray()) titles.Add(card.GetTitle());
             if (titles.Count == 0) return false;
-            content = new TooltipContent(LocalizationExtensions.Localize("modder.evdaza.ReservedSpellsTitle", (ILocalizationParameterContext)null), string.Join("<br>", titles), EffectDesign, "modder.evdaza.reserved", false, false);
+            content = new TooltipContent(LocalizationExtensions.Localize("modder.evdaza.ReservedSpellsTitle"), string.Join("<br>", titles), EffectDesign, "modder.evdaza.reserved", false, false);
             return true;
         }
         /// <summary>

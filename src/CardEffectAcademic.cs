@@ -40,16 +40,16 @@ public sealed class CardEffectAcademicTransfer : AcademicEffectBase
         // Only "weakness" and "debuffs" are accepted; any other mode string throws.
         if (mode == "weakness")
         {
-            var allies = new System.Collections.Generic.List<CharacterState>();
-            m.GetHeroManager().AddCharactersToList(allies);
+            var heroes = new System.Collections.Generic.List<CharacterState>();
+            m.GetHeroManager().AddCharactersToList(heroes);
             // All heroes' stacks are summed before any are removed, so the target gets the full
             // total: heroes with 2 and 3 stacks end with 0 and the target gains 5.
             int count = 0;
-            foreach (CharacterState unit in allies)
+            foreach (CharacterState unit in heroes)
             {
                 count += unit.GetStatusEffectStacks("spell weakness");
             }
-            foreach (CharacterState unit in allies)
+            foreach (CharacterState unit in heroes)
             {
                 unit.RemoveStatusEffect("spell weakness", unit.GetStatusEffectStacks("spell weakness"));
             }
@@ -83,7 +83,6 @@ public sealed class CardEffectAcademicTransfer : AcademicEffectBase
         source.GetStatusEffects(ref stacks);
         foreach (CharacterState.StatusEffectStack stack in stacks)
         {
-            stack.State.GetSourceStatusEffectData();
             if (stack.State.GetDisplayCategory() != StatusEffectData.DisplayCategory.Negative)
             {
                 continue;

@@ -56,7 +56,7 @@ internal static class CateringRules
             // ServingStats turns it into attack and health.
             var conduits = AcademicRuntime.Units(floor, Team.Type.Monsters).Sum(u => (long)Math.Max(0, u.GetStatusEffectStacks("conduit")));
             var stats = AcademicMath.ServingStats(conduits);
-            yield return core.GetMonsterManager().CreateMonsterState(Serving, (CardState)null, floor, (Action<CharacterState>)(u => created = u), SpawnMode.Summon, null, null, false, null, null, null, true, null, true, null);
+            yield return core.GetMonsterManager().CreateMonsterState(Serving, null, floor, u => created = u, SpawnMode.Summon, null, null, false, null, null, null, true, null, true, null);
             if (created != null)
             {
             // Extra HP is the target minus the base health, so the serving ends at stats.Health;
@@ -83,6 +83,6 @@ public sealed class CardEffectAcademicCatering : AcademicEffectBase
         if (data == null || !CateringRules.CanSpawn(m, p.selectedRoom, p.dropLocation, data.GetSize())) yield break;
         // With a drop location the summon is restricted to it; otherwise a plain summon is used,
         // with the played card passed as the source.
-        yield return m.GetMonsterManager().CreateMonsterState(data, (CardState)null, p.selectedRoom, (Action<CharacterState>)(_ => { }), p.dropLocation == null ? SpawnMode.Summon : SpawnMode.SummonRestricted, p.dropLocation, null, false, null, null, null, true, null, true, p.playedCard);
+        yield return m.GetMonsterManager().CreateMonsterState(data, null, p.selectedRoom, _ => { }, p.dropLocation == null ? SpawnMode.Summon : SpawnMode.SummonRestricted, p.dropLocation, null, false, null, null, null, true, null, true, p.playedCard);
     }
 }

@@ -69,7 +69,7 @@ internal static class FrozenCardPlays
     internal static void Record(CardState card, bool accepted, bool wasFrozen)
     {
         // A count is kept per card, so playing the same card twice queues two relic passes.
-        if (accepted & wasFrozen)
+        if (accepted && wasFrozen)
             Pending[card] = Pending.TryGetValue(card, out int count) ? count + 1 : 1;
     }
 

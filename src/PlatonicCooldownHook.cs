@@ -18,7 +18,7 @@ internal static class PlatonicCooldownHook
     static void Postfix(CharacterState __instance, ref int __result)
     {
         if (SocialRules.Wizard == null || __instance.IsDestroyed || !BattlePresentationContext.TryGet(out var core)) return;
-        RoomState room = __instance.GetCurrentRoom()!;
+        RoomState room = __instance.GetCurrentRoom();
         if (room == null || !room.GetRoomStateModifiersFromTrainRoomAttachments<RoomStateAcademicPlatonic>(Team.Type.Monsters).Any()) return;
         var units = UnitSpellPassives.Units(core, room.GetRoomIndex());
         // Only neighbouring pairs in list order are checked, and the first match returns. Example:
@@ -80,7 +80,7 @@ internal static class UnitAttackHook
                 {
                     repeat.Add(binding.Card);
                     bindings.Remove(binding);
-                    if (binding.Value > 1) bindings.Add((binding.Card, binding.Value - 1));
+                    if (binding.Remaining > 1) bindings.Add((binding.Card, binding.Remaining - 1));
                     else completed.Add(binding.Card);
                 }
                 if (bindings.Count == 0) SpellRules.BoundAttacks.Remove(attacker);

@@ -21,8 +21,7 @@ namespace EvdaZa
         internal static CardUpgradeState Marker(CardState card)
         {
             if (card == null || !BattlePresentationContext.TryGet(out ICoreGameManagers core) || !SpellRules.ReservedCards.Contains(card)) return null;
-            var data = System.Linq.Enumerable.FirstOrDefault(
-                core.GetAllGameData().GetAllCardUpgradeData(),
+            var data = core.GetAllGameData().GetAllCardUpgradeData().FirstOrDefault(
                 u => u != null && u.name.EndsWith("WW_ReservedMarker", System.StringComparison.Ordinal));
             if (data == null) return null; var state = new CardUpgradeState(); state.Setup(data, false, false); return state;
         }
@@ -35,7 +34,7 @@ namespace EvdaZa
         {
             if (___mode != DeckScreen.Mode.REMOVED_CARDS || !BattlePresentationContext.TryGet(out _)) return;
             // Distinct keeps a reserved card that is already in the list from being shown twice.
-            __result = System.Linq.Enumerable.Concat(__result, SpellRules.ReservedCards).Distinct().ToList();
+            __result = __result.Concat(SpellRules.ReservedCards).Distinct().ToList();
         }
     }
 

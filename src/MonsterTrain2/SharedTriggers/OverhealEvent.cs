@@ -50,13 +50,12 @@ public static class OverhealEvent
         // Any non-null trigger data is accepted here: the amount comes from paramInt with
         // negatives clamped to 0, and the source is set only when the data is this class's Data,
         // otherwise null.
-        Context context = new Context
+        contexts.Push(new Context
         {
             Unit = unit,
             Amount = Math.Max(0, data.paramInt),
             Source = (data as Data)?.Source
-        };
-        contexts.Push(context);
+        });
         try
         {
             yield return original;
