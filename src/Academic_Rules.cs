@@ -188,7 +188,7 @@ namespace EvdaZa
             {
                 descriptionKey = "ixmelix.evdaza.ChooseCard",
                 filterCallback = c => c == source || !eligible(c),
-                cardChosenCallback = (c, _) => ApplyChoice(c, source, eligible, apply, _),
+                cardChosenCallback = (c, manager) => ApplyChoice(c, source, eligible, apply, manager),
                 disableIneligibleCards = true
             });
         }

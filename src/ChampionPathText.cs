@@ -74,11 +74,11 @@ internal static class ChampionPathTooltipHook
     /// it.
     /// </summary>
     private static void Postfix(CharacterState characterState, ref IEnumerable<(TooltipContent, bool)> __result) => __result = Append(__result, characterState);
-    private static IEnumerable<(TooltipContent value, bool)> Append(IEnumerable<(TooltipContent value, bool)> original, CharacterState unit)
+    private static IEnumerable<(TooltipContent Content, bool)> Append(IEnumerable<(TooltipContent Content, bool)> original, CharacterState unit)
     {
         var seen = new HashSet<string>();
         // Every original ID is recorded while its item is passed through unchanged.
-        foreach (var item in original) { seen.Add(item.value.tooltipId); yield return item; }
+        foreach (var item in original) { seen.Add(item.Content.tooltipId); yield return item; }
         var card = unit?.GetSpawnerCard();
         foreach (var upgrade in ChampionPathText.Selected(card, unit))
         {

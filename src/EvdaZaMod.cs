@@ -191,8 +191,8 @@ namespace EvdaZa
         public override int OnApplyingDamage(ApplyingDamageParameters damageParams, ICoreGameManagers coreGameManagers)
         {
             var source = StatValueData; source.forPreviewText = false;
-            int battles = coreGameManagers.GetCardStatistics().GetStatValue(source);
-            return AcademicMath.ConsumedDamage(damageParams.damage, GetParamInt(), battles);
+            int statValue = coreGameManagers.GetCardStatistics().GetStatValue(source);
+            return AcademicMath.ConsumedDamage(damageParams.damage, GetParamInt(), statValue);
         }
     }
     public sealed class CardEffectAcademicDeskSwap : AcademicEffectBase, ICardEffectChangesUnitPosition
@@ -281,7 +281,7 @@ namespace EvdaZa
         {
             if (unit.IsDestroyed) return;
             int wanted = SpellRules.BoundAttacks.TryGetValue(unit, out var bindings) && bindings.Count > 0
-                ? bindings.Max(binding => binding.Item2) : 0;
+                ? bindings.Max(binding => binding.Remaining) : 0;
             int current = unit.GetStatusEffectStacks(StatusId);
             if (wanted > current) unit.AddStatusEffect(StatusId, wanted - current);
             else if (current > wanted) unit.RemoveStatusEffect(StatusId, current - wanted);
@@ -296,10 +296,10 @@ namespace EvdaZa
             if (!SpellRules.BoundAttacks.TryGetValue(unit, out var bindings)) return "";
             return string.Join("<br><br>", bindings.Select(binding =>
             {
-                var card = binding.Item1; var data = AcademicRuntime.Core.GetAllGameData().FindCardData(card.GetCardDataID());
+                var card = binding.Card; var data = AcademicRuntime.Core.GetAllGameData().FindCardData(card.GetCardDataID());
                 var text = data == null ? card.GetTitle()
                     : CardTooltipHelper.GetTooltipContentForGeneratedCard(data, card, AcademicRuntime.Core.GetSaveManager(), true, null);
-                return string.Format("ixmelix.evdaza.ReservedAttacks".Localize(), binding.Item2) + " — "
+                return string.Format("ixmelix.evdaza.ReservedAttacks".Localize(), binding.Remaining) + " — "
                     + DissertationTargeting.SideLabel(card) + "<br>" + text;
             }));
         }

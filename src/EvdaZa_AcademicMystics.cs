@@ -193,8 +193,8 @@ namespace EvdaZa
             AcademicRuntime.Core = m; // A delayed queued card may be the first access after battle state creation.
             // The upgrade must be queued before the native draw runs, otherwise it would land on a
             // later draw instead of this one.
-            var temp = new CardUpgradeState(); temp.Setup(s.GetParamCardUpgradeData(), false, false);
-            temp.SetAvoidClobberingExistingTraits(true); m.GetCardManager().AddTempCardUpgradeToNextDrawnCard(temp);
+            var granted = new CardUpgradeState(); granted.Setup(s.GetParamCardUpgradeData(), false, false);
+            granted.SetAvoidClobberingExistingTraits(true); m.GetCardManager().AddTempCardUpgradeToNextDrawnCard(granted);
             yield return nativeDraw.ApplyEffect(s, p, m, systems);
         }
         /// <summary>
@@ -358,8 +358,7 @@ namespace EvdaZa
         /// </summary>
         internal static bool Eligible(CardState card)
         {
-            CardType type = card.GetCardType();
-            return type == CardType.Spell
+            return card.GetCardType() == CardType.Spell
                 && !card.HasTrait(typeof(CardTraitPersistent)) && !card.HasTrait(typeof(CardTraitInfusion));
         }
         public override bool TestEffect(CardEffectState s, CardEffectParams p, ICoreGameManagers m)
@@ -407,9 +406,9 @@ namespace EvdaZa
         {
             if (cardState == null || room == null || !LightningRodSafety.Eligible(cardState)) return;
             if (RedirectTargets.InRoom(room, Team.Type.Monsters).Count == 0) return;
-            foreach (CharacterState frog in RedirectTargets.InRoom(room, Team.Type.Heroes)
+            foreach (CharacterState unit in RedirectTargets.InRoom(room, Team.Type.Heroes)
                 .Where(u => AcademicRuntime.Is(u, "WW_U01")))
-                if (!outCharacters.Contains(frog)) outCharacters.Add(frog);
+                if (!outCharacters.Contains(unit)) outCharacters.Add(unit);
         }
     }
     /// <summary>

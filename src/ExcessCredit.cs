@@ -39,9 +39,9 @@ internal static class ExcessCredit
         // Nothing is granted by an attacker that is dead or destroyed, or while the runtime is
         // inactive or simulating.
         if (!AcademicRuntime.Active || AcademicRuntime.Simulating || attacker.IsDestroyed || !attacker.IsAlive) return;
-        int value = AcademicMath.ScaleOverdamage(excess, percent);
+        int amount = AcademicMath.ScaleOverdamage(excess, percent);
         CardState owner = attacker.GetSpawnerCard();
-        if (value <= 0 || owner is null) return;
+        if (amount <= 0 || owner is null) return;
         CardManager cards = AcademicRuntime.Core.GetCardManager();
         // The first credit already in hand is reused, so one card builds up the bonus. A new card
         // is made only when none is in hand. It goes to hand when GetBelowHandSize is true, and
@@ -67,7 +67,7 @@ internal static class ExcessCredit
         // The current bonus is summed as a long, so many large entries cannot overflow int.
         // CreditDamageIncrement then turns that total and the new value into the amount to add.
         long existing = modifiers.GetAdditionalDamage().Sum(value => (long)value);
-        modifiers.IncrementAdditionalDamage(AcademicMath.CreditDamageIncrement(existing, value));
+        modifiers.IncrementAdditionalDamage(AcademicMath.CreditDamageIncrement(existing, amount));
         credit.UpdateDamageText();
         credit.UpdateCardBodyText();
         cards.RefreshCardInHand(credit, false, false, false);

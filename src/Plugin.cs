@@ -21,7 +21,6 @@ using TrainworksReloaded.Core;
 using TrainworksReloaded.Core.Extensions;
 using UnityEngine;
 using Conductor;
-using ArcaneSlayTrigger = MonsterTrain2.SharedTriggers.ArcaneSlayEvent;
 using MonsterTrain2.SharedTriggers;
 
 namespace EvdaZa;
@@ -75,13 +74,13 @@ public sealed class Plugin : BaseUnityPlugin
                 if (missingCards.Length != 0 || missingRelics.Length != 0 || ctx.GetClass("WW_Class") == null)
                     throw new InvalidOperationException("W&W Inc. incomplete registration: " + string.Join(",", missingCards.Concat(missingRelics)));
                 CardUpgradeMaskData mask = ctx.GetCardUpgradeMask("WW_E01_PurgeableMask");
-                CardEffectData discardEffect = ctx.GetCard("WW_E01_Ability").GetEffects()[0];
+                CardEffectData permitEffect = ctx.GetCard("WW_E01_Ability").GetEffects()[0];
                 // Checks that the first effect of WW_E01_Ability uses the purgeable mask as its
                 // card filter. A missing card or empty effect list throws here and is handled by
                 // the catch below.
-                if (mask == null || discardEffect.GetParamCardFilter() != mask)
+                if (mask == null || permitEffect.GetParamCardFilter() != mask)
                     throw new InvalidOperationException("W&W Inc.: Expulsion Permit card filters were not resolved.");
-                ArcaneSlayTrigger.Trigger = ctx.GetCharacterTriggerEnum("WW_ArcaneSlay");
+                ArcaneSlayEvent.Trigger = ctx.GetCharacterTriggerEnum("WW_ArcaneSlay");
                 TrainingWand.Template = ctx.GetCardUpgrade("WW_G01_Upgrade");
                 // The ?? throw turns a missing marker into a full setup failure instead of leaving
                 // a null template.

@@ -25,36 +25,36 @@ public class RelicEffectAcademic : RelicEffectBase, ITurnPhaseEndOfBattleRelicEf
             return null;
         }
         // Missing relic data gives an empty name, which matches no suffix and forwards nothing.
-        string soName = SourceRelicData?.name ?? string.Empty;
-        if (soName.EndsWith("WW_A01", StringComparison.Ordinal))
+        string relicName = SourceRelicData?.name ?? string.Empty;
+        if (relicName.EndsWith("WW_A01", StringComparison.Ordinal))
         {
             return new RelicEffectStrengthChair();
         }
-        if (soName.EndsWith("WW_A02", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A02", StringComparison.Ordinal))
         {
             return new RelicEffectConsumeCopy();
         }
-        if (soName.EndsWith("WW_A04", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A04", StringComparison.Ordinal))
         {
             return new RelicEffectQuietStudy();
         }
-        if (soName.EndsWith("WW_A05", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A05", StringComparison.Ordinal))
         {
             return new RelicEffectLethalRefund();
         }
-        if (soName.EndsWith("WW_A06", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A06", StringComparison.Ordinal))
         {
             return new RelicEffectExtendedExam();
         }
-        if (soName.EndsWith("WW_A07", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A07", StringComparison.Ordinal))
         {
             return new RelicEffectRelationsCommittee();
         }
-        if (soName.EndsWith("WW_A08", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A08", StringComparison.Ordinal))
         {
             return new RelicEffectAdministrativeSilence();
         }
-        if (soName.EndsWith("WW_A09", StringComparison.Ordinal))
+        if (relicName.EndsWith("WW_A09", StringComparison.Ordinal))
         {
             return new RelicEffectComplaintsOffice();
         }
@@ -129,7 +129,7 @@ public class RelicEffectAcademic : RelicEffectBase, ITurnPhaseEndOfBattleRelicEf
         // reports that one happened.
         if (!core.GetSaveManager().PreviewMode && Refund(card, kills, core))
         {
-            NotifyRelicTriggeredScreenCenter(core.GetRelicManager(), 0f);
+            NotifyRelicTriggeredScreenCenter(core.GetRelicManager());
         }
     }
 

@@ -40,11 +40,11 @@ internal static class PairAssignmentPreview
     }
     internal static string Text(int mask)
     {
-        string A = (mask & 1) != 0 ? new CardTraitDamageOverflow().GetCardText() : "";
-        string M = (mask & 2) != 0 ? new CardTraitStrongerMagicPower().GetCardText() : "";
+        string overflow = (mask & 1) != 0 ? new CardTraitDamageOverflow().GetCardText() : "";
+        string magicPower = (mask & 2) != 0 ? new CardTraitStrongerMagicPower().GetCardText() : "";
         // Blank texts are dropped, so mask 0 yields an empty string and the hook leaves the card
         // text unchanged.
-        return string.Join(" ", new[] { A, M }.Where(t => !string.IsNullOrWhiteSpace(t)));
+        return string.Join(" ", new[] { overflow, magicPower }.Where(t => !string.IsNullOrWhiteSpace(t)));
     }
 }
 
@@ -73,11 +73,11 @@ internal static class PairAssignmentRefreshHook
         if (card == null || ___currentCardStats == null ||
             !AcademicRuntime.Id(card).EndsWith("WW_S32", StringComparison.Ordinal)) return;
         int mask = PairAssignmentPreview.MissingKeywords(card);
-        string language = LocalizationUtil.CurrentLanguage.ToString(); View state = views.GetValue(__instance, _ => new View());
+        string language = LocalizationUtil.CurrentLanguage.ToString(); View view = views.GetValue(__instance, _ => new View());
         // A fresh View holds no card, so the first pass always renders. After that, text is
         // rebuilt only when the card, mask or language changes.
-        if (ReferenceEquals(state.Card, card) && state.Mask == mask && state.Language == language) return;
-        state.Card = card; state.Mask = mask; state.Language = language;
+        if (ReferenceEquals(view.Card, card) && view.Mask == mask && view.Language == language) return;
+        view.Card = card; view.Mask = mask; view.Language = language;
         __instance.UpdateTextContent(card, ___currentCardStats, false);
     }
 }

@@ -88,7 +88,7 @@ namespace EvdaZa
                     // Chaperona otherwise.
                     yield return core.GetMonsterManager().CreateMonsterState(
                         visualOrder[i].GetHasSubtype(Wizard) ? Chaperon : Chaperona, null, floor,
-                        new System.Action<CharacterState>(created => token = created), SpawnMode.Summon);
+                        created => token = created, SpawnMode.Summon);
                     // If no unit was created, this floor stops and the next floor is tried.
                     if (token == null) break;
                     // raw was read before the creation, so raw.Count is the first index past the
@@ -144,23 +144,23 @@ namespace EvdaZa
                 // Units that cannot be written in the current state are left alone, and their
                 // stored bonus is not updated.
                 if (!PreviewDependencies.CanWrite(unit, AcademicRuntime.Core)) continue;
-                bool complaining = AcademicRuntime.Is(unit, "WW_C01"), fluttering = AcademicRuntime.Is(unit, "WW_C02");
-                if (!complaining && !fluttering) continue;
+                bool frat = AcademicRuntime.Is(unit, "WW_C01"), queen = AcademicRuntime.Is(unit, "WW_C02");
+                if (!frat && !queen) continue;
                 // A unit with both markers is treated as WW_C01 and gets conduit scaled by the
                 // witch count; WW_C02 units get mageblade scaled by the wizard count.
-                string rank = complaining ? "WW_FratBro" : "WW_QueenBee";
-                int target = AcademicMath.ChampionAura(CardEffectAcademicWizardDraw.Rank(unit, rank), complaining ? witches : wizards, complaining ? 5 : 1);
+                string prefix = frat ? "WW_FratBro" : "WW_QueenBee";
+                int target = AcademicMath.ChampionAura(CardEffectAcademicWizardDraw.Rank(unit, prefix), frat ? witches : wizards, frat ? 5 : 1);
                 int previous = AuraBonuses.TryGetValue(unit, out int stored) ? stored : 0;
                 // The stored amount is capped at the current stacks, so stacks lost elsewhere are
                 // granted again. Example: a target of 10, a stored 6 and 4 stacks left give
                 // previous 4, so 6 stacks are added.
-                previous = Math.Min(previous, unit.GetStatusEffectStacks(complaining ? "conduit" : "mageblade"));
+                previous = Math.Min(previous, unit.GetStatusEffectStacks(frat ? "conduit" : "mageblade"));
                 int need = target - previous;
                 // Stacks are added silently during simulation or a card play preview.
-                if (need > 0) unit.AddStatusEffect(complaining ? "conduit" : "mageblade", need,
+                if (need > 0) unit.AddStatusEffect(frat ? "conduit" : "mageblade", need,
                     applyingOrRemovingPreExistingStatus: true,
                     silent: AcademicRuntime.Simulating || AcademicRuntime.Core.GetCombatManager().IsRunningCardPlayPreview);
-                else if (need < 0) unit.RemoveStatusEffect(complaining ? "conduit" : "mageblade", -need);
+                else if (need < 0) unit.RemoveStatusEffect(frat ? "conduit" : "mageblade", -need);
                 // Stores the target even when nothing changed, so the next refresh compares
                 // against it.
                 AuraBonuses[unit] = target;

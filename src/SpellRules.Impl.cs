@@ -44,7 +44,7 @@ internal static class SpellRules
     internal static readonly List<Rule> Pending = new();
     internal static readonly Dictionary<CardState, HashSet<string>> CardRules = new();
     internal static readonly Dictionary<CardState, int> PlayedKills = new();
-    internal static readonly Dictionary<CharacterState, List<(CardState Card, int Value)>> BoundAttacks = new();
+    internal static readonly Dictionary<CharacterState, List<(CardState Card, int Remaining)>> BoundAttacks = new();
     internal static readonly Dictionary<CardState, Team.Type> BoundSides = new();
     internal static readonly Dictionary<CharacterState, List<CardState>> Archived = new();
     /// <summary>
@@ -148,8 +148,7 @@ internal static class SpellRules
     /// </summary>
     internal static bool HealingEffect(CardEffectState effect)
     {
-        var type = effect.GetCardEffect().GetType();
-        return effect.GetCardEffect() is CardEffectHeal || RoomStateHealSpellCostModifier.OtherHealingCardEffects.Contains(type);
+        return effect.GetCardEffect() is CardEffectHeal || RoomStateHealSpellCostModifier.OtherHealingCardEffects.Contains(effect.GetCardEffect().GetType());
     }
     /// <summary>
     /// A healing spell has a healing effect either directly or inside an OnCast trigger. Unit
@@ -399,15 +398,15 @@ internal static class SpellRules
     internal static IEnumerator Before(AcademicRuntime.SpellResolution frame, CharacterState target)
     {
         var card = frame.Card;
-        var enemies = AcademicRuntime.Units(frame.Floor, Team.Type.Monsters);
+        var units = AcademicRuntime.Units(frame.Floor, Team.Type.Monsters);
 
         // Pairs neighbouring monsters: for [a, b, c] it checks (a, b) and (b, c).
         if (AcademicRuntime.Id(card).EndsWith("WW_S32", StringComparison.Ordinal)
-            && enemies.Zip(enemies.Skip(1), SocialRules.Mixed).Any(mixed => mixed))
+            && units.Zip(units.Skip(1), SocialRules.Mixed).Any(mixed => mixed))
             ApplyPairKeywords(frame);
         // The first direct spell on each floor each turn gets the floor's education power.
         if (!frame.Indirect && OnceTurn.Add("FirstSpell:" + frame.Floor)) ResolutionPower(frame, EducationPowerOnFloor(frame.Floor));
-        AcademicRelics.BeforePower(frame, enemies);
+        AcademicRelics.BeforePower(frame, units);
         if (PendingSpellRules.ConsumeFloorUse(Pending, frame.Floor, frame.Indirect, TargetsEnemy(target) && MonoEnemy(card))) frame.Rules.Add("floors");
         // "power" and "double" rules stay queued until a damage card on a matching floor uses
         // them. "floors" rules are only consumed through ConsumeFloorUse.
@@ -419,7 +418,7 @@ internal static class SpellRules
             Pending.Remove(rule);
             // Half the front monster's attack, using integer division: an attack of 7 gives 3.
             // With no monsters this is 0, which ResolutionPower ignores.
-            if (rule.Kind == "power") ResolutionPower(frame, (enemies.FirstOrDefault()?.GetAttackDamage() ?? 0) / 2);
+            if (rule.Kind == "power") ResolutionPower(frame, (units.FirstOrDefault()?.GetAttackDamage() ?? 0) / 2);
             else if (rule.Kind == "double") { var previous = DamageFactors.TryGetValue(card, out var old) ? old : 1f; DamageFactors[card] = previous * 2f;
                 frame.Cleanup.Add(() => { if (previous == 1f) DamageFactors.Remove(card); else DamageFactors[card] = previous; });
                 AddRule(card, "defer"); }
@@ -449,7 +448,7 @@ internal static class SpellRules
             { if (floor == frame.Floor) continue; var enemy = SpellReplay.FrontEnemy(core, floor);
               if (enemy != null) yield return Repeat(card, floor, enemy, frame); }
             if (frame.Rules.Contains("behind") && frame.Target != null)
-            { var row = AcademicRuntime.Units(frame.Floor, Team.Type.Heroes); var enemy = frame.EnemyBehind;
+            { var enemy = frame.EnemyBehind;
               if (enemy != null && !enemy.IsDead && !enemy.IsDestroyed) yield return Repeat(card, frame.Floor, enemy, frame); }
         }
         // Kills are always stored. Relics record only a direct, non-simulated spell that killed at

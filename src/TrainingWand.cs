@@ -39,17 +39,16 @@ internal static class TrainingWand
         get
         {
             CardUpgradeData cardUpgradeData = Template;
-            int? num;
+            int? conduits;
             if (cardUpgradeData == null)
             {
-                num = null;
+                conduits = null;
             }
             else
             {
-                num = cardUpgradeData.GetStatusEffectUpgrades().FirstOrDefault((StatusEffectStackData s) => s.statusId == "conduit")?.count;
+                conduits = cardUpgradeData.GetStatusEffectUpgrades().FirstOrDefault(s => s.statusId == "conduit")?.count;
             }
-            int? num2 = num;
-            return num2 ?? 10;
+            return conduits ?? 10;
         }
     }
 
@@ -63,7 +62,7 @@ internal static class TrainingWand
     internal static void Prepare(CardUpgradeState upgrade)
     {
         // The reference check keeps every other upgrade's counts untouched.
-        if (!(Template == null) && !(upgrade.GetSourceCardUpgradeData() != Template))
+        if (Template != null && upgrade.GetSourceCardUpgradeData() == Template)
         {
             upgrade.SetStatusCount("conduit", CurrentAmount());
         }
@@ -116,11 +115,11 @@ internal static class TrainingWandText
         }
         // When duality has already doubled the count, the ring offset is doubled too; with 20
         // shown, base 10 and ring 3, the result is 20+(8-10)*2=16.
-        int num = ((dualityAlreadyApplied && card.HasDualityStatusEffect() && StatusEffectDualityState.IsStatusEffectedByDuality(status.statusId)) ? 2 : 1);
+        int factor = dualityAlreadyApplied && card.HasDualityStatusEffect() && StatusEffectDualityState.IsStatusEffectedByDuality(status.statusId) ? 2 : 1;
         // The copy keeps the card's stored status data from being changed.
-        StatusEffectStackData obj = status.Copy();
-        obj.count = (int)Math.Min(2147483647L, Math.Max(0L, (long)status.count + ((long)TrainingWand.CurrentAmount() - (long)TrainingWand.BaseAmount) * (long)num));
-        return obj;
+        StatusEffectStackData adjusted = status.Copy();
+        adjusted.count = (int)Math.Min(int.MaxValue, Math.Max(0L, status.count + ((long)TrainingWand.CurrentAmount() - TrainingWand.BaseAmount) * factor));
+        return adjusted;
     }
 }
 

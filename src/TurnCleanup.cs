@@ -12,11 +12,11 @@ internal static class TurnCleanup
     {
         // The snapshot and clear come first, so actions queued while the loop runs stay for the
         // next run.
-        Action[] array = actions.ToArray();
+        Action[] snapshot = actions.ToArray();
         actions.Clear();
-        for (int num = array.Length - 1; num >= 0; num--)
+        for (int i = snapshot.Length - 1; i >= 0; i--)
         {
-            array[num]();
+            snapshot[i]();
         }
     }
 }

@@ -14,16 +14,15 @@ internal static class UnitBindings
     {
         // Bound cards are gathered before the original runs; duplicates across both tables are
         // dropped when the second has an entry.
-        CardState[] bound = ((!SpellRules.BoundAttacks.TryGetValue(unit, out var value)) ? Array.Empty<CardState>() : value.Select((ValueTuple<CardState, int> binding) => binding.Item1).ToArray());
-        if (AcademicRuntime.BoundForAttack.TryGetValue(unit, out var value2))
+        CardState[] bound = !SpellRules.BoundAttacks.TryGetValue(unit, out var bindings) ? Array.Empty<CardState>() : bindings.Select(binding => binding.Card).ToArray();
+        if (AcademicRuntime.BoundForAttack.TryGetValue(unit, out var floorBinders))
         {
-            bound = bound.Concat(value2).Distinct().ToArray();
+            bound = bound.Concat(floorBinders).Distinct().ToArray();
         }
         yield return original;
         SpellRules.BoundAttacks.Remove(unit);
         AcademicRuntime.BoundForAttack.Remove(unit);
-        CardState[] array = bound;
-        foreach (CardState card in array)
+        foreach (CardState card in bound)
         {
             yield return SpellRules.ReleaseBoundSpell(card);
         }

@@ -31,17 +31,16 @@ internal static class UnitSpellPassives
         // A missing room leaves the list empty; the filter then drops dead or destroyed units that
         // were still added.
         core.GetRoomManager().GetRoom(floor)?.AddCharactersToList(characters, Team.Type.Monsters, includeDead: false, includeDestroyed: true);
-        return characters.Where((CharacterState unit) => !unit.IsDead && !unit.IsDestroyed).ToList();
+        return characters.Where(unit => !unit.IsDead && !unit.IsDestroyed).ToList();
     }
 
     internal static void ApplyRepresentative(IEnumerable<CharacterState> allies, int damage, List<Action> cleanup)
     {
-        foreach (CharacterState unit2 in allies.Where((CharacterState unit) => unit.GetSourceCharacterData() == Representative))
+        foreach (CharacterState unit in allies.Where(ally => ally.GetSourceCharacterData() == Representative))
         {
             // While simulating, only units in preview mode or with temporary previews are changed.
-            if (!AcademicRuntime.Simulating || unit2.PreviewMode || unit2.TemporaryPreviewsEnabled)
+            if (!AcademicRuntime.Simulating || unit.PreviewMode || unit.TemporaryPreviewsEnabled)
             {
-                CharacterState unit = unit2;
                 unit.SetAttackDamage(unit.GetAttackDamageWithoutStatusEffectBuffs() + damage);
                 // The undo subtracts the same amount, floored at zero, and is skipped for
                 // destroyed units.
@@ -58,9 +57,9 @@ internal static class UnitSpellPassives
 
     internal static int EducationPower(ICoreGameManagers core, int floor)
     {
-        List<CharacterState> source = Units(core, floor);
+        List<CharacterState> units = Units(core, floor);
         // Uses the first unit's attack (0 on an empty floor) and the count of Education units.
-        return AcademicMath.EducationPower(source.FirstOrDefault()?.GetAttackDamage() ?? 0, source.Count((CharacterState unit) => unit.GetSourceCharacterData() == Education));
+        return AcademicMath.EducationPower(units.FirstOrDefault()?.GetAttackDamage() ?? 0, units.Count(unit => unit.GetSourceCharacterData() == Education));
     }
 
     internal static IEnumerator HealShared(ICoreGameManagers core, int floor, int damage, CardState source)
@@ -72,8 +71,7 @@ internal static class UnitSpellPassives
         {
             yield break;
         }
-        CharacterState[] array = units;
-        foreach (CharacterState unit in array)
+        foreach (CharacterState unit in units)
         {
             // Each unit is checked again before it is healed, because an earlier heal can change
             // state.

@@ -47,7 +47,7 @@ namespace EvdaZa
                     .Sum(unit => Math.Max(0, unit.GetStatusEffectStacks("conduit")));
                 (int additionalDamage, int targetHealth) = AcademicMath.ServingStats(patrons);
                 yield return core.GetMonsterManager().CreateMonsterState(Serving, null, floor,
-                    created2 => created = created2, SpawnMode.Room, null,
+                    unit => created = unit, SpawnMode.Room, null,
                     null, false, null, null, null, true, null, true, null);
                 if (created == null) continue;
                 var upgrade = new CardUpgradeState();
