@@ -16,7 +16,7 @@ internal static class SpellRules
     internal static readonly List<Rule> Pending = [];
     internal static readonly Dictionary<CardState, HashSet<string>> CardRules = [];
     internal static readonly Dictionary<CardState, int> PlayedKills = [];
-    internal static readonly Dictionary<CharacterState, List<(CardState Card, int Depth)>> BoundAttacks = [];
+    internal static readonly Dictionary<CharacterState, List<(CardState Card, int Remaining)>> BoundAttacks = [];
     internal static readonly Dictionary<CardState, Team.Type> BoundSides = [];
     internal static readonly Dictionary<CharacterState, List<CardState>> Archived = [];
     internal static readonly List<(CardState Card, int Turn, bool Zero)> Deferred = [];

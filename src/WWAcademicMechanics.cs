@@ -35,7 +35,7 @@ namespace EvdaZa
         {
             if (unit.IsDestroyed) return;
             int expected = SpellRules.BoundAttacks.TryGetValue(unit, out var bindings) && bindings.Count > 0
-                ? bindings.Max(binding => binding.Damage) : 0;
+                ? bindings.Max(binding => binding.Remaining) : 0;
             int current = unit.GetStatusEffectStacks(StatusId);
             if (expected > current) unit.AddStatusEffect(StatusId, expected - current);
             else if (current > expected) unit.RemoveStatusEffect(StatusId, current - expected, false);
@@ -44,7 +44,7 @@ namespace EvdaZa
         {
             if (!SpellRules.BoundAttacks.TryGetValue(unit, out var bindings)) return "";
             return string.Join("<br>", bindings.Select(binding => binding.Card.GetTitle() + " — " +
-                string.Format("modder.evdaza.ReservedAttacks".Localize(), binding.Damage) + " — " +
+                string.Format("modder.evdaza.ReservedAttacks".Localize(), binding.Remaining) + " — " +
                 DissertationTargeting.SideLabel(binding.Card)));
         }
     }
