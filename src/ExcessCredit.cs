@@ -65,7 +65,7 @@ internal static class ExcessCredit
         }
 
         // The current bonus is summed as a long, so many large entries cannot overflow int.
-        // CreditDamageIncrement then turns that total and the new value into the amount to add.
+        // CreditDamageIncrement then turns that total and the new amount into the increment to add.
         long existing = modifiers.GetAdditionalDamage().Sum(value => (long)value);
         modifiers.IncrementAdditionalDamage(AcademicMath.CreditDamageIncrement(existing, amount));
         credit.UpdateDamageText();
